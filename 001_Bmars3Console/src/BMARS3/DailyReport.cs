@@ -1,0 +1,333 @@
+using NLog;
+using OfficeOpenXml;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+
+namespace Bmars3Console.BMARS3
+{
+	/// <summary>
+	/// Holds the daily minimum and maximum of the three main-board currents and of each cell's
+	/// voltage and temperature, and writes them to one Excel sheet. Reset clears all of it and
+	/// starts a new day.
+	/// </summary>
+	public class DailyReport
+	{
+		public DailyReport()
+		{
+			this.Log = LogManager.GetLogger("DAILYREP");
+			this.Log.Info("Daily Report Created.");
+			this.Reset();
+		}
+
+		public void Reset()
+		{
+			this.Log.Info("Daily Report Reset.");
+			// IsTimeToSave compares against this day, so Reset must follow each save. Otherwise
+			// IsTimeToSave keeps returning true.
+			this.LastTimeReportWritten = DateTime.Now;
+			this.MaxBatteryCurrent = null;
+			this.MinBatteryCurrent = null;
+			this.MaxChargerCurrent = null;
+			this.MinChargerCurrent = null;
+			this.MaxLoadCurrent = null;
+			this.MinLoadCurrent = null;
+			this.Cells = new Dictionary<int, DailyReport.CellMinMaxValues>();
+		}
+
+		/// <summary>
+		/// Only the day of the month is compared with the day of the last Reset. It turns true on
+		/// the first read after local midnight and stays true, logging each time, until Reset is
+		/// called.
+		/// </summary>
+		public bool IsTimeToSave
+		{
+			get
+			{
+				int day = DateTime.Now.Day;
+				if (day != this.LastTimeReportWritten.Day)
+				{
+					this.Log.Info("Time to save report.");
+					return true;
+				}
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// The first sample after Reset seeds both bounds, and after that each bound can only
+		/// widen. For example, battery samples 3.0, -1.5, 2.0 give min -1.5 and max 3.0. Until the
+		/// first call all six stay null and are written as "Not Read".
+		/// </summary>
+		public void UpdateMainBoardValues(double batCurrent, double chargeCurrent, double loadCurrent)
+		{
+			if (this.MaxBatteryCurrent == null)
+			{
+				this.MaxBatteryCurrent = new double?(batCurrent);
+			}
+			else
+			{
+				double? maxBatteryCurrent = this.MaxBatteryCurrent;
+				double? num = maxBatteryCurrent == null ? null : new double?(Math.Max(maxBatteryCurrent.GetValueOrDefault(), batCurrent));
+				this.MaxBatteryCurrent = num;
+			}
+			if (this.MinBatteryCurrent == null)
+			{
+				this.MinBatteryCurrent = new double?(batCurrent);
+			}
+			else
+			{
+				double? minBatteryCurrent = this.MinBatteryCurrent;
+				double? num = minBatteryCurrent == null ? null : new double?(Math.Min(minBatteryCurrent.GetValueOrDefault(), batCurrent));
+				this.MinBatteryCurrent = num;
+			}
+			if (this.MaxChargerCurrent == null)
+			{
+				this.MaxChargerCurrent = new double?(chargeCurrent);
+			}
+			else
+			{
+				double? maxChargerCurrent = this.MaxChargerCurrent;
+				double? num = maxChargerCurrent == null ? null : new double?(Math.Max(maxChargerCurrent.GetValueOrDefault(), chargeCurrent));
+				this.MaxChargerCurrent = num;
+			}
+			if (this.MinChargerCurrent == null)
+			{
+				this.MinChargerCurrent = new double?(chargeCurrent);
+			}
+			else
+			{
+				double? minChargerCurrent = this.MinChargerCurrent;
+				double? num = minChargerCurrent == null ? null : new double?(Math.Min(minChargerCurrent.GetValueOrDefault(), chargeCurrent));
+				this.MinChargerCurrent = num;
+			}
+			if (this.MaxLoadCurrent == null)
+			{
+				this.MaxLoadCurrent = new double?(loadCurrent);
+			}
+			else
+			{
+				double? maxLoadCurrent = this.MaxLoadCurrent;
+				double? num = maxLoadCurrent == null ? null : new double?(Math.Max(maxLoadCurrent.GetValueOrDefault(), loadCurrent));
+				this.MaxLoadCurrent = num;
+			}
+			if (this.MinLoadCurrent == null)
+			{
+				this.MinLoadCurrent = new double?(loadCurrent);
+				return;
+			}
+			double? minLoadCurrent = this.MinLoadCurrent;
+			double? num2 = minLoadCurrent == null ? null : new double?(Math.Min(minLoadCurrent.GetValueOrDefault(), loadCurrent));
+			this.MinLoadCurrent = num2;
+		}
+
+		/// <summary>
+		/// A cell gets an entry on its first sample, and the start values make that sample both its
+		/// min and max. SaveToDisk looks up keys 0 to CellsCount-1 only, so other keys are kept but
+		/// never written.
+		/// </summary>
+		public void UpdateCellValues(int cellNumber, double voltage, double temperature)
+		{
+			DailyReport.CellMinMaxValues cellMinMaxValues;
+			if (this.Cells.Keys.Contains(cellNumber))
+			{
+				cellMinMaxValues = this.Cells[cellNumber];
+			}
+			else
+			{
+				cellMinMaxValues = new DailyReport.CellMinMaxValues();
+				this.Cells[cellNumber] = cellMinMaxValues;
+			}
+			cellMinMaxValues.MinVoltages = Math.Min(cellMinMaxValues.MinVoltages, voltage);
+			cellMinMaxValues.MaxVoltages = Math.Max(cellMinMaxValues.MaxVoltages, voltage);
+			cellMinMaxValues.MinTemperature = Math.Min(cellMinMaxValues.MinTemperature, temperature);
+			cellMinMaxValues.MaxTemperature = Math.Max(cellMinMaxValues.MaxTemperature, temperature);
+		}
+
+		public void SaveToDisk()
+		{
+			this.Log.Info("Save report.");
+			if (!Directory.Exists(Program.Cfg.Options.LogValuesDir))
+			{
+				try
+				{
+					this.Log.Info("Create directory [" + Program.Cfg.Options.LogValuesDir + "].");
+					Directory.CreateDirectory(Program.Cfg.Options.LogValuesDir);
+				}
+				catch (Exception ex)
+				{
+					this.Log.Error("Create directory failed.");
+					this.Log.Error("Exception: " + ex.Message + ".");
+					return;
+				}
+			}
+			try
+			{
+				// The name is LogValuesDir\LogValuesFile-Daily-yyyyMMdd.xlsx. The date is taken at
+				// save time, not from the day the values were collected.
+				string text = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-Daily-{0:yyyyMMdd}.xlsx", DateTime.Now);
+				// An existing file for the same date is renamed with a time suffix so its data is
+				// kept and a new workbook is written. A failed rename is ignored. ExcelPackage
+				// then opens the existing file, the duplicate sheet name makes Add throw, and the
+				// outer catch logs the save as failed.
+				if (File.Exists(text))
+				{
+					string text2 = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-Daily-{0:yyyyMMddTHHmmss}.xlsx", DateTime.Now);
+					try
+					{
+						File.Move(text, text2);
+					}
+					catch
+					{
+					}
+				}
+				this.Log.Info("Init Excel file [" + text + "]");
+				using (ExcelPackage excelPackage = new ExcelPackage(new FileInfo(text)))
+				{
+					List<ExcelWorksheet> list = new List<ExcelWorksheet>();
+					int num = 1;
+					int num2 = 1;
+					ExcelWorksheet excelWorksheet = excelPackage.Workbook.Worksheets.Add("BMARS3 Cells Data");
+					list.Add(excelWorksheet);
+					this.Log.Info("Write current header");
+					excelWorksheet.Cells[num, num2++].Value = "Value";
+					excelWorksheet.Cells[num, num2++].Value = "Min";
+					excelWorksheet.Cells[num, num2++].Value = "Max";
+					this.Log.Info("Write current values");
+					// Layout: header in row 1, currents in rows 2-4, row 5 left blank, cell header
+					// in row 6, cells from row 7 onward.
+					num = 2;
+					this.WriteValues(excelWorksheet, num++, "Battery Current", this.MinBatteryCurrent, this.MaxBatteryCurrent);
+					this.WriteValues(excelWorksheet, num++, "Charge Current", this.MinChargerCurrent, this.MaxChargerCurrent);
+					this.WriteValues(excelWorksheet, num++, "Load Current", this.MinLoadCurrent, this.MaxLoadCurrent);
+					this.Log.Info("Write cells header");
+					num++;
+					num2 = 1;
+					excelWorksheet.Cells[num, num2++].Value = "Cell #";
+					excelWorksheet.Cells[num, num2++].Value = "Min Voltage (V)";
+					excelWorksheet.Cells[num, num2++].Value = "Max Voltage (V)";
+					excelWorksheet.Cells[num, num2++].Value = "Min Temperature (F)";
+					excelWorksheet.Cells[num, num2++].Value = "Max Temperature (F)";
+					this.Log.Info("Write cells values");
+					num++;
+					// One row is written for every configured cell, read or not. A cell with no
+					// sample gets a "Not Read" row.
+					for (int i = 0; i < Program.Cfg.Options.CellsCount; i++)
+					{
+						DailyReport.CellMinMaxValues cellMinMaxValues = null;
+						if (this.Cells.Keys.Contains(i))
+						{
+							cellMinMaxValues = this.Cells[i];
+						}
+						this.Log.Info(string.Format("Write cell #{0} values", i));
+						this.WriteCellValues(excelWorksheet, num++, i, cellMinMaxValues);
+					}
+					this.Log.Info("Save file to disk.");
+					excelPackage.Save();
+				}
+			}
+			catch (Exception ex2)
+			{
+				this.Log.Error("Write Excel file failed.");
+				this.Log.Error("Exception: " + ex2.Message + ".");
+				this.Log.Error("Stack Ytace: \n" + ex2.StackTrace + ".");
+			}
+		}
+
+		/// <summary>
+		/// Column 1 shows the cell number 1-based, so key 0 appears as cell 1.
+		/// </summary>
+		private void WriteCellValues(ExcelWorksheet worksheet, int row, int cellNumber, DailyReport.CellMinMaxValues item)
+		{
+			worksheet.Cells[row, 1].Value = cellNumber + 1;
+			if (item == null)
+			{
+				for (int i = 2; i <= 5; i++)
+				{
+					worksheet.Cells[row, i].Style.Fill.PatternType = OfficeOpenXml.Style.ExcelFillStyle.Solid;
+					worksheet.Cells[row, i].Style.Fill.BackgroundColor.SetColor(Color.Salmon);
+					worksheet.Cells[row, i].Value = "Not Read";
+				}
+				return;
+			}
+			worksheet.Cells[row, 2].Style.Numberformat.Format = "@";
+			worksheet.Cells[row, 2].Value = item.MinVoltages;
+			worksheet.Cells[row, 3].Style.Numberformat.Format = "@";
+			worksheet.Cells[row, 3].Value = item.MaxVoltages;
+			worksheet.Cells[row, 4].Style.Numberformat.Format = "@";
+			worksheet.Cells[row, 4].Value = item.MinTemperature;
+			worksheet.Cells[row, 5].Style.Numberformat.Format = "@";
+			worksheet.Cells[row, 5].Value = item.MaxTemperature;
+		}
+
+		/// <summary>
+		/// A null bound means no sample since Reset and is shown as a salmon "Not Read" cell.
+		/// </summary>
+		private void WriteValues(ExcelWorksheet worksheet, int row, string name, double? min, double? max)
+		{
+			worksheet.Cells[row, 1].Value = name;
+			if (min == null)
+			{
+				worksheet.Cells[row, 2].Style.Fill.PatternType = OfficeOpenXml.Style.ExcelFillStyle.Solid;
+				worksheet.Cells[row, 2].Style.Fill.BackgroundColor.SetColor(Color.Salmon);
+				worksheet.Cells[row, 2].Value = "Not Read";
+			}
+			else
+			{
+				worksheet.Cells[row, 2].Style.Numberformat.Format = "@";
+				worksheet.Cells[row, 2].Value = min.Value;
+			}
+			if (max == null)
+			{
+				worksheet.Cells[row, 3].Style.Fill.PatternType = OfficeOpenXml.Style.ExcelFillStyle.Solid;
+				worksheet.Cells[row, 3].Style.Fill.BackgroundColor.SetColor(Color.Salmon);
+				worksheet.Cells[row, 3].Value = "Not Read";
+				return;
+			}
+			worksheet.Cells[row, 3].Style.Numberformat.Format = "@";
+			worksheet.Cells[row, 3].Value = max.Value;
+		}
+
+		private readonly Logger Log;
+
+		private double? MaxBatteryCurrent;
+
+		private double? MinBatteryCurrent;
+
+		private double? MaxChargerCurrent;
+
+		private double? MinChargerCurrent;
+
+		private double? MaxLoadCurrent;
+
+		private double? MinLoadCurrent;
+
+		private Dictionary<int, DailyReport.CellMinMaxValues> Cells;
+
+		private DateTime LastTimeReportWritten;
+
+		/// <summary>
+		/// Starts at opposite extremes so the first Math.Min and Math.Max replace both values.
+		/// </summary>
+		private class CellMinMaxValues
+		{
+			public CellMinMaxValues()
+			{
+				this.MinVoltages = double.MaxValue;
+				this.MaxVoltages = double.MinValue;
+				this.MinTemperature = double.MaxValue;
+				this.MaxTemperature = double.MinValue;
+			}
+
+			public double MinVoltages;
+
+			public double MaxVoltages;
+
+			public double MinTemperature;
+
+			public double MaxTemperature;
+		}
+	}
+}
