@@ -15,7 +15,7 @@ using Bmars3Console.Properties;
 using Bmars3Console.UIForms;
 using Microsoft.Win32;
 using NLog;
-using WinMLib;
+using GalroRa.WinMLib;
 
 namespace Bmars3Console
 {
@@ -505,7 +505,7 @@ namespace Bmars3Console
             this.HideConnectionIssueWarning();
           }
 
-          double tempValue;
+          int tempValue;
 
           // Battery
           tempValue = e.Values[0];

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using GalroRa.WinMLib.Comparers;
 using Bmars3Console.BMARS3;
-using Bmars3Console.BMARS3.Data;
 using Bmars3Console.Helpers;
 using NLog;
 using NLog.Config;

@@ -226,7 +226,7 @@ namespace Bmars3Console.BMARS3 {
                 ws.Cells[2, 1].Value = "Company Name: " + testOption.CompanyName;
                 ws.Cells[3, 1].Value = "Site Name: " + testOption.SiteName;
                 ws.Cells[4, 1].Value = "Company Representative: " + testOption.CompanyRepresentative;
-                ws.Cells[5, 1].Value = "SEI Technician: " + testOption.SEITechnician;
+                ws.Cells[5, 1].Value = "SEI Technician: " + testOption.ALVARIATechnician;
                 ws.Cells[6, 1].Value = "Battery Name: " + testOption.BatteryName;
                 ws.Cells[7, 1].Value = "Battery Type: " + testOption.BatteryType;
                 ws.Cells[8, 1].Value = "Battery Model #: " + testOption.BatteryModel;

@@ -242,7 +242,7 @@ namespace Bmars3Console.BMARS3
 
                 return;
             }
-            else if (monitor.Stage != FirmwareUpgradeStatus.UpgradeStage.NotInProgress)
+            else if (monitor.Stage != FirmwareUpgradeStatus.UpgradeStage.Idle)
             {
                 Log.Error("Incorrect monitor state object internal state.");
 

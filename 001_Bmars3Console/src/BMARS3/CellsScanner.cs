@@ -11,64 +11,6 @@ using System.Threading.Tasks;
 
 namespace Bmars3Console.BMARS3
 {
-    /// <summary>
-    /// Payload of CellScanResult. Time is the cell's last successful request, not the moment the
-    /// event is raised.
-    /// </summary>
-    public class CellScanResultEventArgs : EventArgs
-    {
-        public CellScanResultEventArgs(int cellNumber, double voltage, double temperature, DateTime time, CellStatus.CommStatus status)
-        {
-            CellNo = cellNumber;
-            Voltage = voltage;
-            Temperature = temperature;
-            Time = time;
-            Status = status;
-        }
-
-        /// <summary>
-        /// Used for failed cells. Voltage and Temperature are zero, so handlers must check Status
-        /// before using them.
-        /// </summary>
-        public CellScanResultEventArgs(int cellNumber, DateTime time, CellStatus.CommStatus status)
-        {
-            CellNo = cellNumber;
-            Voltage = 0;
-            Temperature = 0;
-            Time = time;
-            Status = status;
-        }
-
-        public readonly int CellNo;
-        public readonly double Voltage;
-        public readonly double Temperature;
-        public readonly DateTime Time;
-        public readonly CellStatus.CommStatus Status;
-    }
-
-    public class CellScanCurrentCellEventArgs : EventArgs
-    {
-        public CellScanCurrentCellEventArgs(int cellNumber)
-        {
-            CellNo = cellNumber;
-        }
-
-        public readonly int CellNo;
-    }
-
-    /// <summary>
-    /// TotalVoltage is in volts and sums only cells whose stored status is Read.
-    /// </summary>
-    public class AllCellsScanEventArgs : EventArgs
-    {
-        public AllCellsScanEventArgs(double totalVoltage)
-        {
-            TotalVoltage = totalVoltage;
-        }
-
-        public double TotalVoltage;
-    }
-
     public class CellsScanner : PollingDevice
     {
         private static readonly string LOGGER_NAME = "CSCAN";
@@ -340,7 +282,7 @@ namespace Bmars3Console.BMARS3
         /// five. For example, position 0 becomes 1 and then RTU 5; position 4 becomes 5 and then
         /// RTU 1; position 2 becomes 3 and stays RTU 3.
         /// </summary>
-        static byte MapCellNumberToRtu(int cellNumber)
+        internal static byte MapCellNumberToRtu(int cellNumber)
         {
             if (cellNumber < 0 || cellNumber > byte.MaxValue)
                 throw new ArgumentOutOfRangeException();

@@ -27,7 +27,7 @@ namespace Bmars3Console.BMARS3
 		{
 			// PiPc hosts use Modbus TCP with DO register 3 and AI register 30004. Other hosts use
 			// serial RTU with DO 1 and AI 30001. The registers are chosen again on every pass.
-			if (Program.Cfg.Options.HostComputer == Options.HostComputerTypes.PiPc)
+			if (Program.Cfg.Options.HostComputer == Configuration.HostHardware.PiPc)
 			{
 				this.MB_REG_DO = this.MB_REG_DO3;
 				this.MB_REG_AI = this.MB_REG_AI4;
