@@ -9,9 +9,6 @@ namespace GalroRa.WinMLib
     /// </summary>
     public class FormMessage : Form
     {
-        private readonly Label lblText;
-        private readonly FlowLayoutPanel panelButtons;
-
         public FormMessage(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
         {
             Text = caption;
@@ -20,28 +17,25 @@ namespace GalroRa.WinMLib
             MinimizeBox = false;
             MaximizeBox = false;
             TopMost = true;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
             Font = new Font(FontFamily.GenericSansSerif, 14F);
 
-            PictureBox picIcon = new PictureBox { Size = new Size(32, 32), Location = new Point(16, 16), Image = IconOf(icon)?.ToBitmap() };
-            lblText = new Label { Text = text, AutoSize = true, MaximumSize = new Size(600, 0), Location = new Point(64, 16) };
-            panelButtons = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Bottom, Padding = new Padding(8) };
+            Size textSize = TextRenderer.MeasureText(text, Font, new Size(600, 0), TextFormatFlags.WordBreak);
+            Controls.Add(new PictureBox { Size = new Size(32, 32), Location = new Point(16, 16), Image = IconOf(icon)?.ToBitmap() });
+            Controls.Add(new Label { Text = text, Location = new Point(64, 16), Size = textSize });
 
-            foreach (DialogResult result in ResultsOf(buttons))
+            DialogResult[] results = ResultsOf(buttons);
+            int buttonsY = 32 + Math.Max(textSize.Height, 32);
+            int width = Math.Max(80 + textSize.Width, 16 + results.Length * 126);
+            for (int i = 0; i < results.Length; i++)
             {
-                Button button = new Button { Text = result.ToString(), DialogResult = result, AutoSize = true, MinimumSize = new Size(100, 40) };
-                panelButtons.Controls.Add(button);
-                if (result == DialogResult.Cancel || result == DialogResult.No || buttons == MessageBoxButtons.OK)
+                Button button = new Button { Text = results[i].ToString(), DialogResult = results[i], Size = new Size(110, 40), Location = new Point(width - 126 * (i + 1), buttonsY) };
+                Controls.Add(button);
+                if (results[i] == DialogResult.Cancel || results[i] == DialogResult.No || buttons == MessageBoxButtons.OK)
                 {
                     CancelButton = button;
                 }
             }
-
-            Controls.Add(picIcon);
-            Controls.Add(lblText);
-            Controls.Add(panelButtons);
-            Padding = new Padding(0, 0, 16, lblText.PreferredHeight + 32);
+            ClientSize = new Size(width, buttonsY + 56);
         }
 
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
