@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO.Ports;
+using System.Threading;
+
+namespace GalroRa.Modbus
+{
+    /// <summary>
+    /// Modbus RTU master over the caller's serial port. Dispose leaves the port open; Disconnect
+    /// closes it. A closed port's InvalidOperationException passes through as it is.
+    /// </summary>
+    public class ModbusRtuClient : IModbusClient
+    {
+        private readonly SerialPort Port;
+
+        public ModbusRtuClient(SerialPort port, byte rtu)
+        {
+            Port = port;
+            Rtu = rtu;
+        }
+
+        public byte Rtu { get; set; }
+
+        /// <summary>
+        /// Milliseconds from sending a request to the end of its reply.
+        /// </summary>
+        public int ReadTimeout { get; set; } = 1000;
+
+        public BytesWriteMode BytesWriteMode { get; set; } = BytesWriteMode.AllAtOnce;
+
+        public int InterCharacterDelay { get; set; }
+
+        /// <summary>
+        /// True: WriteBatchRegister sends one function-16 request; false: one function-6 request
+        /// per register.
+        /// </summary>
+        public bool BatchWriteSupport { get; set; } = true;
+
+        public byte[] LastRequest { get; private set; }
+
+        public byte[] LastReply { get; private set; }
+
+        public bool Connected
+        {
+            get { return Port.IsOpen; }
+        }
+
+        public void Connect()
+        {
+            if (!Port.IsOpen)
+            {
+                Port.Open();
+            }
+        }
+
+        public void Disconnect()
+        {
+            Port.Close();
+        }
+
+        public void Dispose()
+        {
+        }
+
+        public List<int> ReadBatchRegisters(int register, int count, bool logEnable)
+        {
+            byte[] request = ModbusPdu.ReadRequest(register, count);
+            return ModbusPdu.CheckReply(request, Transact(request, logEnable));
+        }
+
+        public void WriteRegister(int register, int value, bool logEnable)
+        {
+            byte[] request = ModbusPdu.WriteRequest(register, value);
+            ModbusPdu.CheckReply(request, Transact(request, logEnable));
+        }
+
+        public void WriteBatchRegister(int startRegister, List<int> values, bool logEnable)
+        {
+            ModbusPdu.HoldingAddress(startRegister);
+            if (!BatchWriteSupport)
+            {
+                for (int i = 0; i < values.Count; i++)
+                {
+                    WriteRegister(startRegister + i, values[i], logEnable);
+                }
+                return;
+            }
+            byte[] request = ModbusPdu.WriteBatchRequest(startRegister, values);
+            ModbusPdu.CheckReply(request, Transact(request, logEnable));
+        }
+
+        /// <summary>
+        /// Sends the PDU framed with unit and CRC and returns the reply's PDU.
+        /// </summary>
+        private byte[] Transact(byte[] pdu, bool logEnable)
+        {
+            byte[] request = new byte[pdu.Length + 3];
+            request[0] = Rtu;
+            Array.Copy(pdu, 0, request, 1, pdu.Length);
+            ushort crc = ModbusPdu.Crc16(request, request.Length - 2);
+            request[request.Length - 2] = (byte)crc;
+            request[request.Length - 1] = (byte)(crc >> 8);
+            LastRequest = request;
+            LastReply = null;
+
+            Port.DiscardInBuffer();
+            if (BytesWriteMode == BytesWriteMode.AllAtOnce)
+            {
+                Port.Write(request, 0, request.Length);
+            }
+            else
+            {
+                for (int i = 0; i < request.Length; i++)
+                {
+                    if (i > 0 && BytesWriteMode == BytesWriteMode.OneByOne_InterCharacterDelay)
+                    {
+                        Thread.Sleep(InterCharacterDelay);
+                    }
+                    Port.Write(request, i, 1);
+                }
+            }
+            if (logEnable)
+            {
+                Trace.WriteLine("Modbus RTU request: " + BitConverter.ToString(request));
+            }
+
+            // Unit, function and byte count come first; an exception reply is 5 bytes in all.
+            byte[] reply = new byte[260];
+            int length = 0;
+            int expected = 3;
+            Stopwatch watch = Stopwatch.StartNew();
+            try
+            {
+                while (length < expected)
+                {
+                    if (Port.BytesToRead == 0)
+                    {
+                        if (watch.ElapsedMilliseconds >= ReadTimeout)
+                        {
+                            throw new TimeoutException(string.Format("No complete reply from RTU {0} in {1} ms.", Rtu, ReadTimeout));
+                        }
+                        Thread.Sleep(1);
+                        continue;
+                    }
+                    length += Port.Read(reply, length, expected - length);
+                    if (expected == 3 && length == 3)
+                    {
+                        expected = 1 + ModbusPdu.ReplyLength(reply[1], reply[2]) + 2;
+                    }
+                }
+            }
+            finally
+            {
+                Array.Resize(ref reply, length);
+                LastReply = reply;
+                if (logEnable)
+                {
+                    Trace.WriteLine("Modbus RTU reply: " + BitConverter.ToString(reply));
+                }
+            }
+
+            crc = ModbusPdu.Crc16(reply, length - 2);
+            if (reply[length - 2] != (byte)crc || reply[length - 1] != (byte)(crc >> 8))
+            {
+                throw new ModbusProtocolException("Reply CRC error.");
+            }
+            if (reply[0] != Rtu)
+            {
+                throw new ModbusProtocolException(string.Format("Reply from RTU {0} instead of {1}.", reply[0], Rtu));
+            }
+            byte[] replyPdu = new byte[length - 3];
+            Array.Copy(reply, 1, replyPdu, 0, replyPdu.Length);
+            return replyPdu;
+        }
+    }
+}
