@@ -4,46 +4,31 @@ using System.Collections.Generic;
 namespace GalroRa.Modbus
 {
     /// <summary>
-    /// Builds request PDUs (function code and data) from register numbers and checks reply PDUs;
-    /// shared by the RTU and TCP clients.
+    /// Request PDUs (function code and data) from register numbers, and checks of reply PDUs.
     /// </summary>
     internal static class ModbusPdu
     {
-        private static readonly string[] ExceptionNames =
-        {
-            "", "Illegal function", "Illegal data address", "Illegal data value", "Server device failure",
-            "Acknowledge", "Server device busy", "", "Memory parity error", "",
-            "Gateway path unavailable", "Gateway target device failed to respond"
-        };
+        private static readonly string[] ExceptionNames = { "", "Illegal function", "Illegal data address",
+            "Illegal data value", "Server device failure", "Acknowledge", "Server device busy" };
 
         internal static byte[] ReadRequest(int register, int count)
         {
-            int address;
-            byte function = Function(register, false, out address);
+            int address = Address(register, false, out byte function);
             return new byte[] { function, (byte)(address >> 8), (byte)address, (byte)(count >> 8), (byte)count };
         }
 
         internal static byte[] WriteRequest(int register, int value)
         {
-            int address;
-            byte function = Function(register, true, out address);
-            if (function == 5)
-            {
-                value = value != 0 ? 0xFF00 : 0x0000;
-            }
+            int address = Address(register, true, out byte function);
+            value = function == 5 && value != 0 ? 0xFF00 : value;
             return new byte[] { function, (byte)(address >> 8), (byte)address, (byte)(value >> 8), (byte)value };
         }
 
         internal static byte[] WriteBatchRequest(int register, List<int> values)
         {
             int address = HoldingAddress(register);
-            byte[] pdu = new byte[6 + 2 * values.Count];
-            pdu[0] = 16;
-            pdu[1] = (byte)(address >> 8);
-            pdu[2] = (byte)address;
-            pdu[3] = (byte)(values.Count >> 8);
-            pdu[4] = (byte)values.Count;
-            pdu[5] = (byte)(2 * values.Count);
+            byte[] pdu = { 16, (byte)(address >> 8), (byte)address, (byte)(values.Count >> 8), (byte)values.Count, (byte)(2 * values.Count) };
+            Array.Resize(ref pdu, 6 + 2 * values.Count);
             for (int i = 0; i < values.Count; i++)
             {
                 pdu[6 + 2 * i] = (byte)(values[i] >> 8);
@@ -53,7 +38,7 @@ namespace GalroRa.Modbus
         }
 
         /// <summary>
-        /// The address of a holding register (the only kind a batch write takes).
+        /// The address of a holding register, the only kind a batch write takes.
         /// </summary>
         internal static int HoldingAddress(int register)
         {
@@ -73,46 +58,37 @@ namespace GalroRa.Modbus
             {
                 return 2;
             }
-            if (function >= 1 && function <= 4)
+            if (function < 1 || (function > 6 && function != 16))
             {
-                return 2 + byteCount;
+                throw new ModbusProtocolException("Unexpected function code in reply: " + function + ".");
             }
-            if (function == 5 || function == 6 || function == 16)
-            {
-                return 5;
-            }
-            throw new ModbusProtocolException("Unexpected function code in reply: " + function + ".");
+            return function <= 4 ? 2 + byteCount : 5;
         }
 
         /// <summary>
         /// Throws ModbusProtocolException for an exception reply or a reply that does not answer the
-        /// request; returns the values of a read reply (null for a write).
+        /// request; returns the values of a read reply.
         /// </summary>
         internal static List<int> CheckReply(byte[] request, byte[] reply)
         {
             if (reply[0] == (request[0] | 0x80))
             {
-                int code = reply[1];
-                string name = code < ExceptionNames.Length ? ExceptionNames[code] : "";
-                throw new ModbusProtocolException(string.Format("Modbus exception code {0}: {1}.", code, name));
+                string name = reply[1] < ExceptionNames.Length ? ExceptionNames[reply[1]] : "";
+                throw new ModbusProtocolException(string.Format("Modbus exception code {0}: {1}.", reply[1], name));
             }
             if (reply[0] != request[0])
             {
-                throw new ModbusProtocolException(string.Format("Reply function code {0} does not match request function code {1}.", reply[0], request[0]));
-            }
-            if (request[0] > 4)
-            {
-                return null;
+                throw new ModbusProtocolException(string.Format("Reply function code {0} does not answer function code {1}.", reply[0], request[0]));
             }
             int count = (request[3] << 8) | request[4];
             bool bits = request[0] <= 2;
             int byteCount = bits ? (count + 7) / 8 : 2 * count;
-            if (reply[1] != byteCount || reply.Length != 2 + byteCount)
+            if (reply.Length != ReplyLength(reply[0], reply[1]) || (request[0] <= 4 && reply[1] != byteCount))
             {
-                throw new ModbusProtocolException(string.Format("Reply byte count {0} does not match the expected {1}.", reply[1], byteCount));
+                throw new ModbusProtocolException("Reply length does not answer the request.");
             }
-            List<int> values = new List<int>(count);
-            for (int i = 0; i < count; i++)
+            List<int> values = new List<int>();
+            for (int i = 0; request[0] <= 4 && i < count; i++)
             {
                 values.Add(bits ? (reply[2 + i / 8] >> (i % 8)) & 1 : (reply[2 + 2 * i] << 8) | reply[3 + 2 * i]);
             }
@@ -133,25 +109,28 @@ namespace GalroRa.Modbus
             return (ushort)crc;
         }
 
-        private static byte Function(int register, bool write, out int address)
+        /// <summary>
+        /// Address and function code of a register number.
+        /// </summary>
+        private static int Address(int register, bool write, out byte function)
         {
             if (register >= 1 && register <= 9999)
             {
-                address = register - 1;
-                return (byte)(write ? 5 : 1);
+                function = (byte)(write ? 5 : 1);
+                return register - 1;
             }
             if (!write && register >= 10001 && register <= 19999)
             {
-                address = register - 10001;
-                return 2;
+                function = 2;
+                return register - 10001;
             }
             if (!write && register >= 30001 && register <= 39999)
             {
-                address = register - 30001;
-                return 4;
+                function = 4;
+                return register - 30001;
             }
-            address = HoldingAddress(register);
-            return (byte)(write ? 6 : 3);
+            function = (byte)(write ? 6 : 3);
+            return HoldingAddress(register);
         }
     }
 }

@@ -22,29 +22,21 @@ namespace GalroRa.Modbus
 
         public byte Rtu { get; set; }
 
-        /// <summary>
-        /// Milliseconds from sending a request to the end of its reply.
-        /// </summary>
+        // Milliseconds from sending a request to the end of its reply.
         public int ReadTimeout { get; set; } = 1000;
 
-        public BytesWriteMode BytesWriteMode { get; set; } = BytesWriteMode.AllAtOnce;
+        public BytesWriteMode BytesWriteMode { get; set; }
 
         public int InterCharacterDelay { get; set; }
 
-        /// <summary>
-        /// True: WriteBatchRegister sends one function-16 request; false: one function-6 request
-        /// per register.
-        /// </summary>
+        // False: WriteBatchRegister sends one function-6 request per register.
         public bool BatchWriteSupport { get; set; } = true;
 
         public byte[] LastRequest { get; private set; }
 
         public byte[] LastReply { get; private set; }
 
-        public bool Connected
-        {
-            get { return Port.IsOpen; }
-        }
+        public bool Connected => Port.IsOpen;
 
         public void Connect()
         {
@@ -54,10 +46,7 @@ namespace GalroRa.Modbus
             }
         }
 
-        public void Disconnect()
-        {
-            Port.Close();
-        }
+        public void Disconnect() => Port.Close();
 
         public void Dispose()
         {
@@ -77,30 +66,24 @@ namespace GalroRa.Modbus
 
         public void WriteBatchRegister(int startRegister, List<int> values, bool logEnable)
         {
-            ModbusPdu.HoldingAddress(startRegister);
-            if (!BatchWriteSupport)
+            byte[] request = ModbusPdu.WriteBatchRequest(startRegister, values);
+            if (BatchWriteSupport)
             {
-                for (int i = 0; i < values.Count; i++)
-                {
-                    WriteRegister(startRegister + i, values[i], logEnable);
-                }
+                ModbusPdu.CheckReply(request, Transact(request, logEnable));
                 return;
             }
-            byte[] request = ModbusPdu.WriteBatchRequest(startRegister, values);
-            ModbusPdu.CheckReply(request, Transact(request, logEnable));
+            for (int i = 0; i < values.Count; i++)
+            {
+                WriteRegister(startRegister + i, values[i], logEnable);
+            }
         }
 
-        /// <summary>
-        /// Sends the PDU framed with unit and CRC and returns the reply's PDU.
-        /// </summary>
         private byte[] Transact(byte[] pdu, bool logEnable)
         {
             byte[] request = new byte[pdu.Length + 3];
             request[0] = Rtu;
-            Array.Copy(pdu, 0, request, 1, pdu.Length);
-            ushort crc = ModbusPdu.Crc16(request, request.Length - 2);
-            request[request.Length - 2] = (byte)crc;
-            request[request.Length - 1] = (byte)(crc >> 8);
+            pdu.CopyTo(request, 1);
+            AppendCrc(request);
             LastRequest = request;
             LastReply = null;
 
@@ -109,16 +92,13 @@ namespace GalroRa.Modbus
             {
                 Port.Write(request, 0, request.Length);
             }
-            else
+            for (int i = 0; BytesWriteMode != BytesWriteMode.AllAtOnce && i < request.Length; i++)
             {
-                for (int i = 0; i < request.Length; i++)
+                if (i > 0 && BytesWriteMode == BytesWriteMode.OneByOne_InterCharacterDelay)
                 {
-                    if (i > 0 && BytesWriteMode == BytesWriteMode.OneByOne_InterCharacterDelay)
-                    {
-                        Thread.Sleep(InterCharacterDelay);
-                    }
-                    Port.Write(request, i, 1);
+                    Thread.Sleep(InterCharacterDelay);
                 }
+                Port.Write(request, i, 1);
             }
             if (logEnable)
             {
@@ -127,26 +107,24 @@ namespace GalroRa.Modbus
 
             // Unit, function and byte count come first; an exception reply is 5 bytes in all.
             byte[] reply = new byte[260];
-            int length = 0;
-            int expected = 3;
+            int length = 0, expected = 3;
             Stopwatch watch = Stopwatch.StartNew();
             try
             {
                 while (length < expected)
                 {
-                    if (Port.BytesToRead == 0)
+                    if (Port.BytesToRead > 0)
                     {
-                        if (watch.ElapsedMilliseconds >= ReadTimeout)
-                        {
-                            throw new TimeoutException(string.Format("No complete reply from RTU {0} in {1} ms.", Rtu, ReadTimeout));
-                        }
-                        Thread.Sleep(1);
-                        continue;
+                        length += Port.Read(reply, length, expected - length);
+                        expected = length < 3 ? 3 : ModbusPdu.ReplyLength(reply[1], reply[2]) + 3;
                     }
-                    length += Port.Read(reply, length, expected - length);
-                    if (expected == 3 && length == 3)
+                    else if (watch.ElapsedMilliseconds < ReadTimeout)
                     {
-                        expected = 1 + ModbusPdu.ReplyLength(reply[1], reply[2]) + 2;
+                        Thread.Sleep(1);
+                    }
+                    else
+                    {
+                        throw new TimeoutException(string.Format("No complete reply from RTU {0} in {1} ms.", Rtu, ReadTimeout));
                     }
                 }
             }
@@ -160,7 +138,7 @@ namespace GalroRa.Modbus
                 }
             }
 
-            crc = ModbusPdu.Crc16(reply, length - 2);
+            ushort crc = ModbusPdu.Crc16(reply, length - 2);
             if (reply[length - 2] != (byte)crc || reply[length - 1] != (byte)(crc >> 8))
             {
                 throw new ModbusProtocolException("Reply CRC error.");
@@ -172,6 +150,14 @@ namespace GalroRa.Modbus
             byte[] replyPdu = new byte[length - 3];
             Array.Copy(reply, 1, replyPdu, 0, replyPdu.Length);
             return replyPdu;
+        }
+
+        // The CRC-16 of all bytes but the last two goes into the last two, low byte first.
+        private static void AppendCrc(byte[] frame)
+        {
+            ushort crc = ModbusPdu.Crc16(frame, frame.Length - 2);
+            frame[frame.Length - 2] = (byte)crc;
+            frame[frame.Length - 1] = (byte)(crc >> 8);
         }
     }
 }
