@@ -25,6 +25,10 @@ namespace Bmars3Console
                     return false;
                 }
 
+                // The handle is made before Load, so that InvokeRequired already holds for the
+                // devices' events that Load starts (Mono records the creating thread only once the
+                // handle is made).
+                IntPtr handle = mainForm.Handle;
                 Application.Run(mainForm);
                 return true;
             }
