@@ -5,6 +5,10 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Xunit;
+
+// The peers the tests play answer in time only when no other test loads the machine meanwhile.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GalroRaWinMLib.Tests
 {
