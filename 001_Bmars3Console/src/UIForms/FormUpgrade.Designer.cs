@@ -122,7 +122,7 @@ namespace Bmars3Console.UIForms
             // colStage
             // 
             this.colStage.Text = "Stage";
-            this.colStage.Width = 170;
+            this.colStage.Width = 200;
             // 
             // colProgress
             // 
