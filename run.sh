@@ -20,14 +20,14 @@ install() {
 }
 
 # Mono opens the stand-in ptys through the serial shim; kernel32's recovery calls come from its stand-in.
-export LD_PRELOAD="$here/stubs/bin/libserialshim.so $here/stubs/bin/libkernel32.so"
+preload="$here/stubs/bin/libserialshim.so $here/stubs/bin/libkernel32.so"
 export MONO_IOMAP=all
 
 case "${1:-}" in
 test)
     install
     dotnet build Bmars3.slnx -v q --no-restore
-    xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test Bmars3.slnx --no-build
+    LD_PRELOAD="$preload" xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test Bmars3.slnx --no-build
     ;;
 start)
     exe="$here/001_Bmars3Console/src/bin/Debug/net48/Bmars3Console.exe"
@@ -53,7 +53,7 @@ PY
     fi
     trap 'kill $devices $xvfb 2>/dev/null; wait' EXIT
     sleep 2
-    cd "$(dirname "$exe")" && mono "$exe"
+    cd "$(dirname "$exe")" && LD_PRELOAD="$preload" mono "$exe"
     ;;
 *)
     sed -n 2,3p "$0"
