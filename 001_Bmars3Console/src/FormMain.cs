@@ -1463,6 +1463,7 @@ namespace Bmars3Console
                Program.CellsScannerDevice.PausePolling();
                upgradeWindow.ShowDialog();
                Program.CellsScannerDevice.ResumePolling();
+               DisableCellStatusUpdate = false;
                return;
             }
 

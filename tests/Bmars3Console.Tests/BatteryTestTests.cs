@@ -13,12 +13,13 @@ namespace Bmars3Console.Tests
 {
     public class BatteryTestTests
     {
-        private static CellsScanner StartScanner(DeviceStandIn devices)
+        private static CellsScanner StartScanner(DeviceStandIn devices, Action beforeScanning = null)
         {
             TestProgram.Setup(o => { o.SerialPortName = devices.CellsPort; o.MonitorType = Configuration.MonitorHardware.OneEighty; o.CellsCount = 2; });
             BatteryTestWorking.workingFile = Path.Combine(TestProgram.Dir, "working.000");
             CellsScanner scanner = new CellsScanner { CellsCount = 2 };
             TestProgram.Set(nameof(Program.CellsScannerDevice), scanner);
+            beforeScanning?.Invoke();
             scanner.StartPolling();
             WaitFor(() => scanner.CellsStatus.Count == 2 && scanner.CellsStatus.All(c => c.IsRead));
             return scanner;
@@ -85,18 +86,22 @@ namespace Bmars3Console.Tests
         }
 
         [Fact]
-        public void RunningTestInWorkingFileResumesOnConstruction()
+        public void RunningTestInWorkingFileResumesOnceCellsAreRead()
         {
             using (DeviceStandIn devices = new DeviceStandIn("cell 1 2100 250\ncell 2 2100 250\n"))
             {
-                CellsScanner scanner = StartScanner(devices);
+                // As in Program.Main, the test work is built before the scanner has read a cell,
+                // here with the next sample overdue.
+                BatteryTest saved = new BatteryTest { StartTime = DateTime.Now.AddHours(-1), StartVoltage = 4.2, LogInterval = 500 };
+                saved.Records.Add(new BatteryTestRecord { TimeStamp = DateTime.Now.AddMinutes(-30).Ticks, BatteryVoltage = 4.2, CellVoltages = new List<double> { 2.1, 2.1 }, CellTemperatures = new List<double> { 77, 77 } });
+                BatteryTestWorking work = null;
+                CellsScanner scanner = StartScanner(devices, () =>
+                {
+                    File.WriteAllText(BatteryTestWorking.workingFile, JsonSerializer.Serialize(saved));
+                    work = new BatteryTestWorking();
+                });
                 try
                 {
-                    BatteryTest saved = new BatteryTest { StartTime = DateTime.Now.AddMinutes(-1), StartVoltage = 4.2, LogInterval = 500 };
-                    saved.Records.Add(new BatteryTestRecord { TimeStamp = DateTime.Now.AddSeconds(-10).Ticks, BatteryVoltage = 4.2, CellVoltages = new List<double> { 2.1, 2.1 }, CellTemperatures = new List<double> { 77, 77 } });
-                    File.WriteAllText(BatteryTestWorking.workingFile, JsonSerializer.Serialize(saved));
-
-                    BatteryTestWorking work = new BatteryTestWorking();
                     TestProgram.Set(nameof(Program.TestWork), work);
                     BatteryTest resumed = work.testOption;
                     WaitFor(() => resumed.Records.Count >= 3);
@@ -105,6 +110,7 @@ namespace Bmars3Console.Tests
                     Assert.Equal(saved.StartTime, resumed.StartTime);
                     Assert.Equal(saved.Records[0].TimeStamp, resumed.Records[0].TimeStamp);
                     Assert.True(resumed.Records.Count >= 3);
+                    Assert.Equal(4.2, resumed.Records[1].BatteryVoltage, 3);
                 }
                 finally
                 {

@@ -94,9 +94,14 @@ namespace Bmars3Console.BMARS3 {
             testTimer = new Timer();    //不起始时间
             testTimer.Elapsed += DoTestOnce;
             // A non-default StartTime in the saved file means a test was running, so building the
-            // object resumes it without a TestStart call.
+            // object resumes it without a TestStart call, once the scanner has read every cell.
             if (testOption.StartTime != DateTime.MinValue)
-                TriggerFirstTest();
+                Program.CellsScannerDevice.AllCellsScan += ResumeAfterScan;
+        }
+
+        private void ResumeAfterScan(object sender, AllCellsScanEventArgs e) {
+            Program.CellsScannerDevice.AllCellsScan -= ResumeAfterScan;
+            TriggerFirstTest();
         }
         /// <summary>
         /// 进行一次测试时的操作
