@@ -45,13 +45,18 @@ except Exception:
 s.update(SerialPortName="/dev/ttyUSB0", DeviceSerialPort="/dev/ttyUSB1", DevicIPAddress="127.0.0.1")
 json.dump(s, open(path, "w"), indent=2)
 PY
-    stubs/devices/start.sh & devices=$!
+    devices=""
+    if [ -e /dev/ttyUSB0 ]; then
+        echo "device stand-ins already running"
+    else
+        stubs/devices/start.sh & devices=$!
+    fi
     xvfb=""
     if [ -z "${DISPLAY:-}" ]; then
         Xvfb :77 -screen 0 1280x1024x24 >/dev/null 2>&1 & xvfb=$!
         export DISPLAY=:77
     fi
-    trap 'kill $devices $xvfb 2>/dev/null; wait' EXIT
+    trap 'kill $devices $xvfb 2>/dev/null || true; wait' EXIT
     sleep 2
     cd "$(dirname "$exe")" && LD_PRELOAD="$preload" mono "$exe"
     ;;

@@ -27,7 +27,7 @@ namespace Bmars3Console.UIForms
         private static readonly string[] FieldLabels =
         {
             "Test Date", "Company Name", "Site Name",
-            "Company Rep.", "ALVARIA Technician", "Battery Name",
+            "Company Rep.", "Technician", "Battery Name",
             "Battery Type", "Battery Model #", "Battery Age",
             "P.O. Date", "Voltage Based Test", "Time Based Test",
             "End Voltage (V)", "Load Period (h)", "Cell Timeout (min)",
