@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Windows.Forms;
 using Bmars3Console.UIForms;
 using Xunit;
@@ -84,11 +83,7 @@ namespace Bmars3Console.Tests
         [InlineData("ADMIN_PASSWORD_PLACEHOLDER", true)]
         public void PasswordRule(string password, bool accepted)
         {
-            // FormMain cannot be built without FormMain.resx, so the stored hash is put in the
-            // way its field initializer makes it.
-            FormMain form = (FormMain)FormatterServices.GetUninitializedObject(typeof(FormMain));
-            typeof(FormMain).GetField("AdminPassword", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(form, Convert.ToBase64String(FormMain.GetStringHash("ADMIN_PASSWORD_PLACEHOLDER", "")));
+            FormMain form = new FormMain();
 
             object result = typeof(FormMain).GetMethod("IsPasswordCorrect", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(form, new object[] { password });
@@ -119,6 +114,22 @@ namespace Bmars3Console.Tests
             }
 
             Assert.True(AppSingleInstance.Run(form));
+        }
+
+        [Fact]
+        public void NoNewCopyIsStartedOnceDoNotRecoveryIsSet()
+        {
+            // The test host has no entry assembly, so an attempt to start a copy would throw.
+            MethodInfo recover = typeof(Program).GetMethod("Recover", BindingFlags.Static | BindingFlags.NonPublic);
+            try
+            {
+                Program.DoNotRecovery = true;
+                recover.Invoke(null, null);
+            }
+            finally
+            {
+                Program.DoNotRecovery = false;
+            }
         }
     }
 }
