@@ -17,12 +17,18 @@ namespace GalroRaWinMLib.Tests
     /// </summary>
     public sealed class PtyPair : IDisposable
     {
-        private const string ClientEnd = "/tmp/mbt-a", DeviceEnd = "/tmp/mbt-b";
-        private readonly Process Socat;
+        private readonly string ClientEnd, DeviceEnd;
+        internal readonly Process Socat;
         public readonly SerialPort Client, Device;
 
-        public PtyPair()
+        public PtyPair() : this("/tmp/mbt-a", "/tmp/mbt-b")
         {
+        }
+
+        internal PtyPair(string clientEnd, string deviceEnd)
+        {
+            ClientEnd = clientEnd;
+            DeviceEnd = deviceEnd;
             File.Delete(ClientEnd);
             File.Delete(DeviceEnd);
             Socat = Process.Start(new ProcessStartInfo("socat", $"pty,link={ClientEnd},raw,echo=0 pty,link={DeviceEnd},raw,echo=0") { UseShellExecute = false });
@@ -40,7 +46,10 @@ namespace GalroRaWinMLib.Tests
         {
             Client.Close();
             Device.Close();
-            Socat.Kill();
+            if (!Socat.HasExited)
+            {
+                Socat.Kill();
+            }
             Socat.WaitForExit();
             File.Delete(ClientEnd);
             File.Delete(DeviceEnd);

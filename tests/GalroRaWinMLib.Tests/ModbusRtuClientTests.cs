@@ -69,5 +69,18 @@ namespace GalroRaWinMLib.Tests
             Client.Connect();
             Assert.True(Client.Connected);
         }
+
+        [Fact]
+        public void LineThatGoesLeavesThePortClosed()
+        {
+            using (PtyPair pty = new PtyPair("/tmp/mbt-c", "/tmp/mbt-d"))
+            {
+                pty.Socat.Kill();
+                pty.Socat.WaitForExit();
+
+                Assert.Throws<InvalidOperationException>(() => new ModbusRtuClient(pty.Client, 5).ReadBatchRegisters(40009, 3, false));
+                Assert.False(pty.Client.IsOpen);
+            }
+        }
     }
 }

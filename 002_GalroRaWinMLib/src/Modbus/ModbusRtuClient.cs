@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Ports;
 using System.Threading;
 
@@ -8,7 +9,8 @@ namespace GalroRa.Modbus
 {
     /// <summary>
     /// Modbus RTU master over the caller's serial port. Dispose leaves the port open; Disconnect
-    /// closes it. A closed port's InvalidOperationException passes through as it is.
+    /// closes it. A closed port's InvalidOperationException passes through as it is; a port whose
+    /// line has gone is closed and reported the same way.
     /// </summary>
     public class ModbusRtuClient : IModbusClient
     {
@@ -87,7 +89,18 @@ namespace GalroRa.Modbus
             LastRequest = request;
             LastReply = null;
 
-            Port.DiscardInBuffer();
+            // A port whose line has gone (a device unplugged) fails with an I/O error here. It is
+            // closed, so the caller meets it as a closed port, as on Windows, where such a port
+            // reports itself closed.
+            try
+            {
+                Port.DiscardInBuffer();
+            }
+            catch (IOException)
+            {
+                Port.Close();
+                throw new InvalidOperationException("The port's line has gone: the port is closed.");
+            }
             if (BytesWriteMode == BytesWriteMode.AllAtOnce)
             {
                 Port.Write(request, 0, request.Length);
