@@ -78,6 +78,23 @@ namespace Bmars3Console.Tests
         }
 
         [Fact]
+        public void LostCellsLineIsReportedOnceClosedForAMinute()
+        {
+            using (RunningConsole console = new RunningConsole(TwoCells))
+            {
+                CellsScanner scanner = Program.CellsScannerDevice;
+                RunningConsole.WaitFor(() => console.Text("lblBatteryVoltage") == "4.2 V");
+
+                console.StopDevices();
+                RunningConsole.WaitFor(() => !scanner.IsComPortOpened);
+                RunningConsole.Run(1500);
+                Assert.Equal("", console.Text("lblMessageInfo"));
+                RunningConsole.Set(scanner, "ComPortClosedAt", DateTime.Now.AddSeconds(-61));
+                RunningConsole.WaitFor(() => console.Text("lblMessageInfo") == "SERIAL PORT IS MISSING (OR FAILED)");
+            }
+        }
+
+        [Fact]
         public void CellClickShowsItsValuesOrThatItCannotBeRead()
         {
             using (RunningConsole console = new RunningConsole("cell 1 2100 250\ncell 2 none\n", o => o.DiagnosticsMode = true))
