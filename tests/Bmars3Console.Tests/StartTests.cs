@@ -47,6 +47,39 @@ namespace Bmars3Console.Tests
             Assert.Equal(2.45, loaded.Options.CellVoltageHigh);
         }
 
+        [Fact]
+        public void SettingsSwitchToPiPcMovesTheMainBoardToModbusTcp()
+        {
+            using (RunningConsole console = new RunningConsole("board 2300 1900\n", o => o.HostComputer = Configuration.HostHardware.IndustrialPC))
+            {
+                RunningConsole.WaitFor(() => console.Text("lblBatteryCurrent") == "12.7 A");
+
+                // The dialogs are answered as a user would: the password, then PiPc and OK.
+                using (Timer timer = new Timer { Interval = 50 })
+                {
+                    timer.Tick += (s, e) =>
+                    {
+                        foreach (FormPassword password in Application.OpenForms.OfType<FormPassword>().ToList())
+                        {
+                            RunningConsole.Get<TextBox>(password, "txtPassword").Text = "ADMIN_PASSWORD_PLACEHOLDER";
+                            RunningConsole.Get<Button>(password, "btnOk").PerformClick();
+                        }
+                        foreach (FormSetting setting in Application.OpenForms.OfType<FormSetting>().ToList())
+                        {
+                            ((Options)RunningConsole.Get<PropertyGrid>(setting, "gridOptions").SelectedObject).HostComputer = Configuration.HostHardware.PiPc;
+                            RunningConsole.Get<Button>(setting, "btnOk").PerformClick();
+                        }
+                    };
+                    timer.Start();
+                    RunningConsole.Call(console.Form, "Settings_OnClick", null, EventArgs.Empty);
+                }
+                console.Devices.WriteValues("board 2500 1700\n");
+
+                RunningConsole.WaitFor(() => console.Text("lblBatteryCurrent") == "20.4 A" && console.Text("lblChargerCurrent") == "-10.2 A");
+                Assert.Contains("main board: TCP client", console.Devices.Log);
+            }
+        }
+
         [Theory]
         [InlineData("Cancel", DialogResult.Cancel)]
         [InlineData("Exit Console", DialogResult.Abort)]

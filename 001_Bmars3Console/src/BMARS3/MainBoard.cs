@@ -31,7 +31,7 @@ namespace Bmars3Console.BMARS3
 			{
 				this.MB_REG_DO = this.MB_REG_DO3;
 				this.MB_REG_AI = this.MB_REG_AI4;
-				if (this.MbClient == null)
+				if (!(this.MbClient is ModbusTcpClient))
 				{
 					this.MbClient = new ModbusTcpClient(this.DeviceRtu, this.IPAddress, this.TcpPort);
 				}
