@@ -125,5 +125,46 @@ namespace Bmars3Console.Tests
                 Directory.Delete(TestProgram.Dir, true);
             }
         }
+
+        /// <summary>
+        /// A poller whose finish takes a while, as closing a slow line does.
+        /// </summary>
+        private sealed class SlowFinishPoller : PollingDevice
+        {
+            public int Polls;
+
+            protected override void PollAndProcess()
+            {
+                Polls++;
+                Thread.Sleep(10);
+            }
+
+            protected override void OnPollFinish()
+            {
+                Thread.Sleep(300);
+            }
+        }
+
+        [Fact]
+        public void PollingGoesOnAfterPauseAndRestartAndStopsOnDispose()
+        {
+            SlowFinishPoller poller = new SlowFinishPoller();
+            poller.StartPolling();
+            poller.PausePolling();
+            RunningConsole.WaitFor(() => !poller.IsPollingStarted, 5000);
+            poller.ResumePolling();
+            RunningConsole.WaitFor(() => poller.IsPollingStarted, 5000);
+
+            poller.StopPolling();
+            poller.StartPolling();
+            int polls = poller.Polls;
+            RunningConsole.WaitFor(() => poller.Polls > polls, 5000);
+
+            poller.Dispose();
+            polls = poller.Polls;
+            Thread.Sleep(100);
+            Assert.Equal(polls, poller.Polls);
+            Assert.False(poller.IsPollingStarted);
+        }
     }
 }

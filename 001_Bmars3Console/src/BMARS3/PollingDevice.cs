@@ -40,6 +40,8 @@ namespace Bmars3Console.BMARS3
             }
             if (disposing)
             {
+                // A running task cannot be disposed: the loop is stopped first.
+                StopPolling();
                 PollingTask?.Dispose();
                 CancellationSource?.Dispose();
             }
@@ -105,9 +107,10 @@ namespace Bmars3Console.BMARS3
             }
             CancellationSource.Cancel();
             // Blocks the caller, checking every 100 ms, until the loop has exited or the task has
-            // faulted. Calling this from PollAndProcess would wait forever, because the loop
-            // cannot exit meanwhile.
-            while (!IsCompleted)
+            // faulted and OnTaskCompleted or OnTaskFaulted has cleared the task, so StartPolling
+            // may follow at once. Calling this from PollAndProcess would wait forever, because
+            // the loop cannot exit meanwhile.
+            while (CancellationSource != null)
             {
                 Thread.Sleep(100);
             }
@@ -169,7 +172,7 @@ namespace Bmars3Console.BMARS3
         }
 
 
-        private async void DoPolling()
+        private async Task DoPolling()
         {
             IsCompleted = false;
 
@@ -201,10 +204,10 @@ namespace Bmars3Console.BMARS3
             }
 
 
-            // Set before the continuation is attached, so OnTaskCompleted takes its finish path
-            // and StopPolling stops waiting.
+            // Set before the continuation is attached, so OnTaskCompleted takes its finish path.
+            // PollingTask ends with this method, so the continuation runs once it has returned.
             IsCompleted = true;
-            await PollingTask.ContinueWith(OnTaskCompleted, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default).ConfigureAwait(false);
+            _ = PollingTask.ContinueWith(OnTaskCompleted, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
         }
 
 
