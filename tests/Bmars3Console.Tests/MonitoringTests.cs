@@ -56,23 +56,26 @@ namespace Bmars3Console.Tests
         public void CellsGridShowsEachCellsStateAndTheTotalVoltage()
         {
             // Cell 1 normal, 2 in the high-voltage warning band, 3 under the low voltage limit and
-            // in the high-temperature warning band (38.1 C = 100.6 F), 4 silent.
+            // in the high-temperature warning band (38.1 C = 100.6 F), 4 silent, 5 answering zero
+            // voltage and temperature.
             string values = "cell 1 2100 250\ncell 2 2390 250\ncell 3 1950 381\n";
-            using (RunningConsole console = new RunningConsole(values + "cell 4 none\n", o => { o.CellsCount = 4; o.DiagnosticsMode = true; }))
+            using (RunningConsole console = new RunningConsole(values + "cell 4 none\ncell 5 0 0\n", o => { o.CellsCount = 5; o.DiagnosticsMode = true; }))
             {
                 PictureBox[,] pics = console.Get<PictureBox[,]>("StatusPic");
+                Label[,] labels = console.Get<Label[,]>("StatusLabel");
                 Dictionary<int, Image> icons = console.Get<Dictionary<int, Image>>("StatusIcons");
-                RunningConsole.WaitFor(() => console.Text("lblMessageInfo") == "UNKNOWN BATTERY VOLTAGE");
+                RunningConsole.WaitFor(() => console.Text("lblMessageInfo") == "UNKNOWN BATTERY VOLTAGE" && labels[4, 0].Tag != null);
 
                 Assert.Equal(new[] { 0, 300, 103 }, Enumerable.Range(0, 3).Select(i => icons.Single(k => k.Value == pics[i, 0].Image).Key));
-                Assert.True(console.Get<Label[,]>("StatusLabel")[3, 0].Tag is CellScanResultEventArgs failed && failed.IsFailed);
+                Assert.True(labels[3, 0].Tag is CellScanResultEventArgs failed && failed.IsFailed);
+                Assert.True(labels[4, 0].Tag is CellScanResultEventArgs zero && zero.IsFailed);
                 Image shown = pics[3, 0].Image;
                 Assert.DoesNotContain(shown, icons.Values);
                 RunningConsole.WaitFor(() => pics[3, 0].Image != shown, 1000);
                 Assert.Equal("--", console.Text("lblBatteryVoltage"));
 
-                console.Devices.WriteValues(values + "cell 4 2100 250\n");
-                RunningConsole.WaitFor(() => console.Text("lblBatteryVoltage") == "8.5 V" && pics[3, 0].Image == icons[0]);
+                console.Devices.WriteValues(values + "cell 4 2100 250\ncell 5 2100 250\n");
+                RunningConsole.WaitFor(() => console.Text("lblBatteryVoltage") == "10.6 V" && pics[3, 0].Image == icons[0]);
                 Assert.Equal("", console.Text("lblMessageInfo"));
             }
         }

@@ -598,7 +598,7 @@ namespace Bmars3Console.BMARS3
                     CellsStatus[cellNumber].PassedRequests++;
 
                     // A reply with zero voltage and zero temperature counts as both passed and
-                    // failed, and triggers another try.
+                    // failed, and triggers another try; after the last, the cell is not read.
                     if (values[1] == 0 && values[2] == 0)
                     {
                         Log.Debug(String.Format("Cell: #{0}, Voltage and Temperature still 0. Treat this as failure", cellNumber));
@@ -690,6 +690,10 @@ namespace Bmars3Console.BMARS3
                 // Reached only after a try that did not throw and was not rejected as all zero.
                 break;
             }
+
+            // Every try gave zero voltage and temperature: the cell counts as not read.
+            if (values[1] == 0 && values[2] == 0)
+                throw new Exception(String.Format("Cell: #{0}, Voltage and Temperature are 0", cellNumber));
 
             return values;
         }
