@@ -13,15 +13,15 @@ namespace Bmars3Console.Tests
 {
     public class BatteryTestTests
     {
-        private static CellsScanner StartScanner(DeviceStandIn devices, Action beforeScanning = null)
+        private static CellsScanner StartScanner(DeviceStandIn devices, Action beforeScanning = null, bool diagnosticsMode = false)
         {
-            TestProgram.Setup(o => { o.SerialPortName = devices.CellsPort; o.MonitorType = Configuration.MonitorHardware.OneEighty; o.CellsCount = 2; });
+            TestProgram.Setup(o => { o.SerialPortName = devices.CellsPort; o.MonitorType = Configuration.MonitorHardware.OneEighty; o.CellsCount = 2; o.DiagnosticsMode = diagnosticsMode; });
             BatteryTestWorking.workingFile = Path.Combine(TestProgram.Dir, "working.000");
             CellsScanner scanner = new CellsScanner { CellsCount = 2 };
             TestProgram.Set(nameof(Program.CellsScannerDevice), scanner);
             beforeScanning?.Invoke();
             scanner.StartPolling();
-            WaitFor(() => scanner.CellsStatus.Count == 2 && scanner.CellsStatus.All(c => c.IsRead));
+            WaitFor(() => scanner.CellsStatus.Count == 2 && scanner.CellsStatus.All(c => c.IsRead || c.IsFailed));
             return scanner;
         }
 
@@ -111,6 +111,37 @@ namespace Bmars3Console.Tests
                     Assert.Equal(saved.Records[0].TimeStamp, resumed.Records[0].TimeStamp);
                     Assert.True(resumed.Records.Count >= 3);
                     Assert.Equal(4.2, resumed.Records[1].BatteryVoltage, 3);
+                }
+                finally
+                {
+                    scanner.StopPolling();
+                }
+            }
+        }
+
+        [Fact]
+        public void ResumedTestCountsASilentCellFromTheRestart()
+        {
+            using (DeviceStandIn devices = new DeviceStandIn("cell 1 2100 250\ncell 2 none\n"))
+            {
+                // The test began an hour ago, past the 15-minute cell read timeout; cell 2 has not
+                // answered since the restart.
+                BatteryTest saved = new BatteryTest { StartTime = DateTime.Now.AddHours(-1), StartVoltage = 4.2, LogInterval = 500 };
+                BatteryTestWorking work = null;
+                CellsScanner scanner = StartScanner(devices, () =>
+                {
+                    File.WriteAllText(BatteryTestWorking.workingFile, JsonSerializer.Serialize(saved));
+                    work = new BatteryTestWorking();
+                }, diagnosticsMode: true);
+                try
+                {
+                    TestProgram.Set(nameof(Program.TestWork), work);
+                    string finished = null;
+                    work.TestFinished += (s, e) => finished = (string)s;
+                    WaitFor(() => work.testOption.Records.Count >= 2 || finished != null);
+
+                    Assert.Null(finished);
+                    work.TestStop();
                 }
                 finally
                 {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Timers;
 
@@ -49,6 +50,13 @@ namespace Bmars3Console.BMARS3 {
         /// 测试结束
         /// </summary>
         public event EventHandler TestFinished;
+
+        /// <summary>
+        /// When this program began to watch the cells: a cell that has not answered since counts
+        /// from here, or from the test's start if that is later, so a resumed test is not stopped
+        /// for the time the program was not running.
+        /// </summary>
+        private readonly DateTime watchStartTime = DateTime.Now;
 
         /// <summary>
         /// 加载电池测试工作记录
@@ -108,7 +116,11 @@ namespace Bmars3Console.BMARS3 {
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void DoTestOnce(object sender, ElapsedEventArgs e) {
+            // A timer sample that waited for a stop to finish is dropped.
+            if (sender != null && !testTimer.Enabled)
+                return;
             // The first firing may use the shortened wait set by TriggerFirstTest, so the regular
             // interval is restored here on every run.
             testTimer.Interval = testOption.LogInterval;
@@ -128,7 +140,7 @@ namespace Bmars3Console.BMARS3 {
                 testRec.CellTemperatures.Add(cellstatus.TemperatureAsF);
 
                 //判断是否有超时
-                var span = DateTime.Now - (cellstatus.LastSuccessRequest == DateTime.MinValue ? testOption.StartTime : cellstatus.LastSuccessRequest);
+                var span = DateTime.Now - (cellstatus.LastSuccessRequest == DateTime.MinValue ? (testOption.StartTime > watchStartTime ? testOption.StartTime : watchStartTime) : cellstatus.LastSuccessRequest);
                 if (span.TotalMinutes >= testOption.CellReadTimeout) {
                     needStop = true;
                     stopInfo = "Cell Read Timeout";
@@ -288,6 +300,7 @@ namespace Bmars3Console.BMARS3 {
         /// <summary>
         /// 终止测试
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void TestStop(string stopInfo = "") {
             testTimer.Stop();
             var reportfilename = DumpTestReport();//生成测试报告
