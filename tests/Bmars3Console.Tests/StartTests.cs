@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Bmars3Console.BMARS3;
 using Bmars3Console.UIForms;
 using Xunit;
 
@@ -47,6 +48,45 @@ namespace Bmars3Console.Tests
             Assert.Equal(2.45, loaded.Options.CellVoltageHigh);
         }
 
+        /// <summary>
+        /// Opens Settings on the running console and answers its dialogs as a user would: the
+        /// password, then the given press in the settings window; a firmware upgrade window is
+        /// closed as soon as it shows.
+        /// </summary>
+        private static void UseSettings(RunningConsole console, Action<FormSetting> press)
+        {
+            using (Timer timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (FormPassword password in Application.OpenForms.OfType<FormPassword>().ToList())
+                    {
+                        RunningConsole.Get<TextBox>(password, "txtPassword").Text = "ADMIN_PASSWORD_PLACEHOLDER";
+                        RunningConsole.Get<Button>(password, "btnOk").PerformClick();
+                    }
+                    Application.OpenForms.OfType<FormSetting>().ToList().ForEach(press);
+                    Application.OpenForms.OfType<FormUpgrade>().ToList().ForEach(upgrade => upgrade.Close());
+                };
+                timer.Start();
+                RunningConsole.Call(console.Form, "Settings_OnClick", null, EventArgs.Empty);
+            }
+        }
+
+        [Fact]
+        public void CellsGridIsUpdatedAgainAfterTheFirmwareUpgradeWindow()
+        {
+            using (RunningConsole console = new RunningConsole("cell 1 2100 250\ncell 2 2100 250\n"))
+            {
+                Label[,] labels = console.Get<Label[,]>("StatusLabel");
+                RunningConsole.WaitFor(() => labels[0, 0].Tag != null);
+
+                UseSettings(console, setting => RunningConsole.Get<Button>(setting, "btnFirmwareUpgrade").PerformClick());
+                console.Devices.WriteValues("cell 1 2390 250\ncell 2 2100 250\n");
+
+                RunningConsole.WaitFor(() => labels[0, 0].Tag is CellScanResultEventArgs read && read.Voltage == 2390);
+            }
+        }
+
         [Fact]
         public void SettingsSwitchToPiPcMovesTheMainBoardToModbusTcp()
         {
@@ -54,25 +94,11 @@ namespace Bmars3Console.Tests
             {
                 RunningConsole.WaitFor(() => console.Text("lblBatteryCurrent") == "12.7 A");
 
-                // The dialogs are answered as a user would: the password, then PiPc and OK.
-                using (Timer timer = new Timer { Interval = 50 })
+                UseSettings(console, setting =>
                 {
-                    timer.Tick += (s, e) =>
-                    {
-                        foreach (FormPassword password in Application.OpenForms.OfType<FormPassword>().ToList())
-                        {
-                            RunningConsole.Get<TextBox>(password, "txtPassword").Text = "ADMIN_PASSWORD_PLACEHOLDER";
-                            RunningConsole.Get<Button>(password, "btnOk").PerformClick();
-                        }
-                        foreach (FormSetting setting in Application.OpenForms.OfType<FormSetting>().ToList())
-                        {
-                            ((Options)RunningConsole.Get<PropertyGrid>(setting, "gridOptions").SelectedObject).HostComputer = Configuration.HostHardware.PiPc;
-                            RunningConsole.Get<Button>(setting, "btnOk").PerformClick();
-                        }
-                    };
-                    timer.Start();
-                    RunningConsole.Call(console.Form, "Settings_OnClick", null, EventArgs.Empty);
-                }
+                    ((Options)RunningConsole.Get<PropertyGrid>(setting, "gridOptions").SelectedObject).HostComputer = Configuration.HostHardware.PiPc;
+                    RunningConsole.Get<Button>(setting, "btnOk").PerformClick();
+                });
                 console.Devices.WriteValues("board 2500 1700\n");
 
                 RunningConsole.WaitFor(() => console.Text("lblBatteryCurrent") == "20.4 A" && console.Text("lblChargerCurrent") == "-10.2 A");
