@@ -341,6 +341,8 @@ namespace Bmars3Console
          {
             pic.Click -= new EventHandler(CellStatus_OnClick);
             panelStatus.Controls.Remove(pic);
+            // Disposes its label and scan marker with it.
+            pic.Dispose();
          }
 
          InitStatusArray();
@@ -1018,6 +1020,8 @@ namespace Bmars3Console
          // a box. If none fits, size 6 is used. Example: a 50 px box allows text under 40 px.
          for (int i = 100; i >= 6; i--)
          {
+            // A size that did not fit is released before the next is tried.
+            font?.Dispose();
             font = new Font(FontFamily.GenericSansSerif, i, FontStyle.Bold);
 
             if (TextRenderer.MeasureText("100", font).Width < maxW)

@@ -33,11 +33,15 @@ namespace Bmars3Console
 
         public static bool DoNotRecovery { get; internal set; }
 
+        // Held for the life of the program: native code calls it after registration, so it must
+        // not be collected.
+        static RecoveryDelegate rec;
+
         static void RegisterForRecovery()
         {
             // On a crash the callback starts a new copy and then tells Windows recovery is
             // finished.
-            RecoveryDelegate rec = delegate (IntPtr parameter)
+            rec = delegate (IntPtr parameter)
             {
                 Recover();
                 ApplicationRecoveryFinished(true);

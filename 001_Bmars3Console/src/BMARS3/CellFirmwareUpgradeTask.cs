@@ -149,7 +149,7 @@ namespace Bmars3Console.BMARS3
         }
 
         /// <summary>
-        /// Blocks the caller, polling every 100 ms, until the worker reports IsCompleted.
+        /// Blocks the caller, polling every 100 ms, until the worker has ended and been cleared.
         /// </summary>
         public void StopTask()
         {
@@ -173,7 +173,9 @@ namespace Bmars3Console.BMARS3
 
             CancellationSource.Cancel();
 
-            while (!IsCompleted)
+            // Waits until OnTaskCompleted or OnTaskFaulted has cleared the worker, so StartTask
+            // may follow at once.
+            while (CancellationSource != null)
             {
                 Thread.Sleep(100);
             }
@@ -351,14 +353,14 @@ namespace Bmars3Console.BMARS3
                 else
                 {
                     // else, make it sector aligned
-                    fileSizeOnMemCard = (int) (fi.Length + (WRTU2_FS_SECTOR_SIZE - fi.Length%WRTU2_FS_SECTOR_SIZE));
+                    fileSizeOnMemCard = (int) (fi.Length + (WRTU2_FS_SECTOR_SIZE - fi.Length%WRTU2_FS_SECTOR_SIZE) % WRTU2_FS_SECTOR_SIZE);
                 }
 
                 // For example, 1024 / 128 gives 8 transactions.
                 int transactions = fileSizeOnMemCard / transaction_size;
                 int totalTransactions = transactions;
 
-                using (FileStream fs = new FileStream(UpgradeProcessStatus.FirmwareFile, FileMode.Open))
+                using (FileStream fs = new FileStream(UpgradeProcessStatus.FirmwareFile, FileMode.Open, FileAccess.Read))
                 using (BinaryReader reader = new BinaryReader(fs))
                 {
                     int bankNumber = -1;

@@ -89,6 +89,8 @@ namespace Bmars3Console.BMARS3
             LastSuccessRequest = DateTime.MinValue;
             HardwareInfo = 0;
             ServerInfo = 0;
+            ZeroTemperatureReads = 0;
+            WhenLastGoodTemperatureRead = DateTime.MinValue;
         }
 
         internal int FirmwareId

@@ -111,14 +111,18 @@ namespace Bmars3Console.BMARS3
                 }
             }
 
-            if (RtuClient != null)
-            {
-                RtuClient.Dispose();
-                RtuClient = null;
-            }
             // A new client is bound to the current port on every pass. The address 0x01 is only
-            // initial, since each request sets Rtu itself.
-            RtuClient = new GalroRa.Modbus.ModbusRtuClient(ComPort, 0x01);
+            // initial, since each request sets Rtu itself. It is replaced under the request lock,
+            // so a request from another thread never runs on a disposed client.
+            lock (LockForModbusCLient)
+            {
+                if (RtuClient != null)
+                {
+                    RtuClient.Dispose();
+                    RtuClient = null;
+                }
+                RtuClient = new GalroRa.Modbus.ModbusRtuClient(ComPort, 0x01);
+            }
 
             // Snapshot of CellsCount, which is public and can change while a pass runs. The list
             // is sized to this snapshot.
@@ -416,17 +420,19 @@ namespace Bmars3Console.BMARS3
 
                     int cellCount = CellsStatus.Count;
 
-                    if (rowIndex == 1 || cellCount * 2 + 1 > columnIndex)
+                    // The header holds Timestamp, the three currents and two columns a cell, so
+                    // columnIndex is cellCount * 2 + 5 when it is complete.
+                    if (rowIndex == 1 || cellCount * 2 + 5 > columnIndex)
                     {
                         if (columnIndex == 1)
                         {
                             xlSheet.Column(columnIndex).Width = 22;
                             xlSheet.Cells[1, columnIndex++].Value = "Timestamp";
-                        }
 
-                        xlSheet.Cells[1, columnIndex++].Value = "Battery Current (A)";
-                        xlSheet.Cells[1, columnIndex++].Value = "Charger Current (A)";
-                        xlSheet.Cells[1, columnIndex++].Value = "Load Current (A)";
+                            xlSheet.Cells[1, columnIndex++].Value = "Battery Current (A)";
+                            xlSheet.Cells[1, columnIndex++].Value = "Charger Current (A)";
+                            xlSheet.Cells[1, columnIndex++].Value = "Load Current (A)";
+                        }
 
                         // On a new sheet columnIndex is 5 here, after Timestamp and the three
                         // currents, so the loop starts at cell 0. Cell k then takes columns 5+2k
@@ -441,7 +447,8 @@ namespace Bmars3Console.BMARS3
                         }
 
                         // Data on a new sheet starts at row 2, below the header.
-                        rowIndex++;
+                        if (rowIndex == 1)
+                            rowIndex++;
                     }
 
                     columnIndex = 1;

@@ -169,9 +169,8 @@ namespace Bmars3Console.BMARS3
 				// save time, not from the day the values were collected.
 				string text = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-Daily-{0:yyyyMMdd}.xlsx", DateTime.Now);
 				// An existing file for the same date is renamed with a time suffix so its data is
-				// kept and a new workbook is written. A failed rename is ignored. ExcelPackage
-				// then opens the existing file, the duplicate sheet name makes Add throw, and the
-				// outer catch logs the save as failed.
+				// kept and a new workbook is written. If the rename fails, the new workbook takes
+				// the time-suffixed name instead.
 				if (File.Exists(text))
 				{
 					string text2 = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-Daily-{0:yyyyMMddTHHmmss}.xlsx", DateTime.Now);
@@ -181,6 +180,7 @@ namespace Bmars3Console.BMARS3
 					}
 					catch
 					{
+						text = text2;
 					}
 				}
 				this.Log.Info("Init Excel file [" + text + "]");

@@ -15,7 +15,6 @@ namespace Bmars3Console.BMARS3
             if (values == null)
             {
                 Values = new List<int>();
-                return;
             }
             else
             {

@@ -86,7 +86,7 @@ namespace Bmars3Console.Helpers
                 {
                     throw new Exception(string.Format("Open SQLiteConnection '{0}' failed.", connString));
                 }
-                SQLiteCommand command = new SQLiteCommand("INSERT INTO BatteryVoltage (LoggedAt, Voltage) VALUES (@loggedAt, @voltage)", connection);
+                using SQLiteCommand command = new SQLiteCommand("INSERT INTO BatteryVoltage (LoggedAt, Voltage) VALUES (@loggedAt, @voltage)", connection);
                 // The timestamp is stored as local-time DateTime.Now ticks, so range queries must
                 // pass ticks on the same local clock.
                 command.Parameters.AddWithValue("@loggedAt", DateTime.Now.Ticks);
@@ -128,10 +128,10 @@ namespace Bmars3Console.Helpers
 
                 // BETWEEN includes both endpoints. A startTick greater than endTick yields no
                 // rows.
-                SQLiteCommand command = new SQLiteCommand("SELECT * FROM BatteryVoltage WHERE LoggedAt BETWEEN @startTick AND @endTick", connection);
+                using SQLiteCommand command = new SQLiteCommand("SELECT * FROM BatteryVoltage WHERE LoggedAt BETWEEN @startTick AND @endTick", connection);
                 command.Parameters.AddWithValue("@startTick", startTick);
                 command.Parameters.AddWithValue("@endTick", endTick);
-                SQLiteDataReader reader = command.ExecuteReader();
+                using SQLiteDataReader reader = command.ExecuteReader();
                 while (reader.Read())
                 {
                     VoltageRecord record = new VoltageRecord()

@@ -100,6 +100,8 @@ namespace Bmars3Console.UIForms
             Point po = new Point((int)(width / 2 - msgsz.Width / 2), (int)(height / 2 - msgsz.Height / 2));
 
             dg.DrawString(strMsg, msgFnt, msgBrush, po);
+            msgFnt.Dispose();
+            msgBrush.Dispose();
         }
 
         bool _IsDataPresent = false;
