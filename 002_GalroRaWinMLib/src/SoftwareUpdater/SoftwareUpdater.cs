@@ -183,7 +183,7 @@ namespace GalroRa.WinMLib.SoftwareUpdater
                     }
 
                     // Begin async download process.
-                    String sDownloadUrl = "http://" + _SoftwareInfo.SetupFileUrl;
+                    String sDownloadUrl = "https://" + _SoftwareInfo.SetupFileUrl;
                     wc = new WebClientTO(10000)
                     {
                         CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore),
