@@ -6,6 +6,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using GalroRa.WinMLib.SoftwareUpdater;
 using Xunit;
@@ -84,6 +85,18 @@ namespace GalroRaWinMLib.Tests
             }
         }
 
+        // Runs action on a thread of its own, the UI thread of the progress window, and asserts that
+        // it returns, without exception, within 20 s.
+        private static void ReturnsOnUiThread(Action action)
+        {
+            Exception error = null;
+            Thread thread = new Thread(() => { try { action(); } catch (Exception e) { error = e; } }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(20000), "did not return within 20 s");
+            Assert.Null(error);
+        }
+
         // The package a download's callback got, within 20 s.
         private static UpdatePackageInfo Downloaded(TaskCompletionSource<UpdatePackageInfo> done)
         {
@@ -130,6 +143,25 @@ namespace GalroRaWinMLib.Tests
                 Assert.False(package.IsFailed, package.Excetion?.ToString());
                 Assert.Equal(setup, File.ReadAllBytes(updater.SetupFileLocalPath));
             });
+        }
+
+        [Fact]
+        public void DownloadWithoutCheckFailsAndClosesProgressWindow()
+        {
+            SoftwareUpdater updater = new SoftwareUpdater("BMARS3Test-NoCheck", null, showProgressWindow: true);
+            TaskCompletionSource<UpdatePackageInfo> done = new TaskCompletionSource<UpdatePackageInfo>();
+            try
+            {
+                ReturnsOnUiThread(() => updater.BeginDownloading((result, caller) => done.SetResult(result), null));
+                Assert.True(Downloaded(done).IsFailed);
+            }
+            finally
+            {
+                if (Directory.Exists(updater.UpdateFolderPath))
+                {
+                    Directory.Delete(updater.UpdateFolderPath, true);
+                }
+            }
         }
 
         // The test's own self-signed certificate for 127.0.0.1 with its key (PKCS#12, password "test"),

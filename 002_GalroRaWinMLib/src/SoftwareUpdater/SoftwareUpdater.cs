@@ -199,6 +199,7 @@ namespace GalroRa.WinMLib.SoftwareUpdater
                 {
                     _UpdatePackageInfo.IsFailed = true;
                     _UpdatePackageInfo.Excetion = e;
+                    DownloadComplete(this, new System.ComponentModel.AsyncCompletedEventArgs(e, false, null));
                 }
             });
 
