@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using GalroRa.WinMLib.SoftwareUpdater;
 using Xunit;
 
@@ -162,6 +163,48 @@ namespace GalroRaWinMLib.Tests
                     Directory.Delete(updater.UpdateFolderPath, true);
                 }
             }
+        }
+
+        [Fact]
+        public void CancelPressedBeforeDownloadStartsCancelsIt()
+        {
+            byte[] setup = Encoding.ASCII.GetBytes("setup not to be downloaded");
+            SoftwareUpdater updater = new SoftwareUpdater("BMARS3Test-Cancel", "http://127.0.0.1:15040/info.xml", showProgressWindow: true);
+            ServeSetupOverHttps(updater, setup, () =>
+            {
+                // The thread pool is kept busy, as on a loaded machine, so the download's task waits
+                // in its queue while Cancel is pressed.
+                ManualResetEvent release = new ManualResetEvent(false);
+                for (int i = 0; i < 200; i++)
+                {
+                    ThreadPool.QueueUserWorkItem(state => release.WaitOne());
+                }
+                TaskCompletionSource<UpdatePackageInfo> done = new TaskCompletionSource<UpdatePackageInfo>();
+                try
+                {
+                    ReturnsOnUiThread(() =>
+                    {
+                        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+                        timer.Tick += (s, e) =>
+                        {
+                            Form dialog = Application.OpenForms.OfType<FormDownloadProgress>().FirstOrDefault();
+                            if (dialog != null)
+                            {
+                                timer.Stop();
+                                dialog.CancelButton.PerformClick();
+                            }
+                        };
+                        timer.Start();
+                        updater.BeginDownloading((result, caller) => done.SetResult(result), null);
+                    });
+                }
+                finally
+                {
+                    release.Set();
+                }
+                Assert.True(Downloaded(done).IsCanceled);
+                Assert.False(File.Exists(updater.SetupFileLocalPath) && File.ReadAllBytes(updater.SetupFileLocalPath).SequenceEqual(setup));
+            });
         }
 
         // The test's own self-signed certificate for 127.0.0.1 with its key (PKCS#12, password "test"),

@@ -27,6 +27,8 @@ namespace GalroRa.WinMLib.SoftwareUpdater
 
         private FormDownloadProgress progressDlg;
 
+        private volatile bool _DownloadCanceled;
+
         private bool _showProgressWindow = true;
 
         public string LocalFileName { get; set; } = "UpdateSetup.exe";
@@ -164,6 +166,7 @@ namespace GalroRa.WinMLib.SoftwareUpdater
         {
             _Callback = Callback;
             _CallerData = CallerData;
+            _DownloadCanceled = false;
 
             Task.Factory.StartNew(() =>
             {
@@ -194,6 +197,11 @@ namespace GalroRa.WinMLib.SoftwareUpdater
                     _UpdatePackageInfo.IsFailed = false;
                     _UpdatePackageInfo.IsCanceled = false;
                     _UpdatePackageInfo.PathToFile = sPathToSaveFile;
+                    // A Cancel pressed before the client was made cancels it here.
+                    if (_DownloadCanceled)
+                    {
+                        wc.CancelAsync();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -292,7 +300,8 @@ namespace GalroRa.WinMLib.SoftwareUpdater
             // User click cancel
             if (progressDlg.DialogResult == DialogResult.Cancel)
             {
-                wc.CancelAsync();
+                _DownloadCanceled = true;
+                wc?.CancelAsync();
             }
         }
 
