@@ -30,8 +30,8 @@ test)
     LD_PRELOAD="$preload" xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test Bmars3.slnx --no-build
     ;;
 start)
-    exe="$here/001_Bmars3Console/src/bin/Debug/net48/Bmars3Console.exe"
-    [ -f "$exe" ] || { install; dotnet build 001_Bmars3Console/src/Bmars3Console.csproj -v q --no-restore; }
+    exe="$here/src/Bmars3Console/bin/Debug/net48/Bmars3Console.exe"
+    [ -f "$exe" ] || { install; dotnet build src/Bmars3Console/Bmars3Console.csproj -v q --no-restore; }
     # The console's settings point at the stand-in lines: cells on /dev/ttyUSB0, main board on /dev/ttyUSB1.
     settings="${XDG_CONFIG_HOME:-$HOME/.config}/Bmars3Console/settings.json"
     mkdir -p "$(dirname "$settings")"
