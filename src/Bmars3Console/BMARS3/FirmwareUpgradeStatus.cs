@@ -31,10 +31,10 @@ namespace Bmars3Console.BMARS3
 		/// </summary>
 		public void Reset(int[] cellsRtu, bool backgroundModeEnabled = false)
 		{
-			this.Monitors = new List<FirmwareUpgradeStatus.MonitorStatus>();
+			this.Monitors = new List<MonitorStatus>();
 			foreach (int rtu in cellsRtu)
 			{
-				this.Monitors.Add(new FirmwareUpgradeStatus.MonitorStatus(rtu));
+				this.Monitors.Add(new MonitorStatus(rtu));
 			}
 			this.IsInProgress = false;
 			this.IsBackground = backgroundModeEnabled;
@@ -48,20 +48,20 @@ namespace Bmars3Console.BMARS3
 		/// </summary>
 		public FirmwareUpgradeStatus Clone()
 		{
-			FirmwareUpgradeStatus firmwareUpgradeStatus = new FirmwareUpgradeStatus
+			FirmwareUpgradeStatus copy = new FirmwareUpgradeStatus
 			{
 				IsInProgress = this.IsInProgress,
 				IsBackground = this.IsBackground,
 				FirmwareFile = this.FirmwareFile
 			};
-			foreach (FirmwareUpgradeStatus.MonitorStatus monitorStatus in this.Monitors)
+			foreach (MonitorStatus monitorStatus in this.Monitors)
 			{
-				firmwareUpgradeStatus.Monitors.Add(monitorStatus.Clone());
+				copy.Monitors.Add(monitorStatus.Clone());
 			}
-			return firmwareUpgradeStatus;
+			return copy;
 		}
 
-		public List<FirmwareUpgradeStatus.MonitorStatus> Monitors { get; set; }
+		public List<MonitorStatus> Monitors { get; set; }
 
 		public bool IsInProgress { get; set; }
 
@@ -72,10 +72,10 @@ namespace Bmars3Console.BMARS3
 		{
 			get
 			{
-				foreach (FirmwareUpgradeStatus.MonitorStatus monitorStatus in this.Monitors)
+				foreach (MonitorStatus monitorStatus in this.Monitors)
 				{
-					FirmwareUpgradeStatus.UpgradeStage stage = monitorStatus.Stage;
-					if (stage != FirmwareUpgradeStatus.UpgradeStage.Completed && stage != FirmwareUpgradeStatus.UpgradeStage.Failed)
+					UpgradeStage stage = monitorStatus.Stage;
+					if (stage != UpgradeStage.Completed && stage != UpgradeStage.Failed)
 					{
 						return false;
 					}
@@ -88,12 +88,12 @@ namespace Bmars3Console.BMARS3
 		/// Returns the first monitor, in list order, that is not Completed or Failed. Returns null
 		/// exactly when IsAllDone is true.
 		/// </summary>
-		public FirmwareUpgradeStatus.MonitorStatus GetFirstNotCompletedMonitor()
+		public MonitorStatus GetFirstNotCompletedMonitor()
 		{
-			foreach (FirmwareUpgradeStatus.MonitorStatus monitorStatus in this.Monitors)
+			foreach (MonitorStatus monitorStatus in this.Monitors)
 			{
-				FirmwareUpgradeStatus.UpgradeStage stage = monitorStatus.Stage;
-				if (stage != FirmwareUpgradeStatus.UpgradeStage.Completed && stage != FirmwareUpgradeStatus.UpgradeStage.Failed)
+				UpgradeStage stage = monitorStatus.Stage;
+				if (stage != UpgradeStage.Completed && stage != UpgradeStage.Failed)
 				{
 					return monitorStatus;
 				}
@@ -114,7 +114,7 @@ namespace Bmars3Console.BMARS3
 				this.Rtu = 0;
 				this.Progress = 0;
 				this.Address = 0;
-				this.Stage = FirmwareUpgradeStatus.UpgradeStage.Idle;
+				this.Stage = UpgradeStage.Idle;
 				this.ErrorMessage = null;
 			}
 
@@ -123,13 +123,13 @@ namespace Bmars3Console.BMARS3
 				this.Rtu = rtu;
 				this.Progress = 0;
 				this.Address = 0;
-				this.Stage = FirmwareUpgradeStatus.UpgradeStage.Idle;
+				this.Stage = UpgradeStage.Idle;
 				this.ErrorMessage = null;
 			}
 
-			public FirmwareUpgradeStatus.MonitorStatus Clone()
+			public MonitorStatus Clone()
 			{
-				return new FirmwareUpgradeStatus.MonitorStatus
+				return new MonitorStatus
 				{
 					Rtu = this.Rtu,
 					Progress = this.Progress,
@@ -145,7 +145,7 @@ namespace Bmars3Console.BMARS3
 
 			public int Address { get; set; }
 
-			public FirmwareUpgradeStatus.UpgradeStage Stage { get; set; }
+			public UpgradeStage Stage { get; set; }
 
 			public string ErrorMessage { get; set; }
 		}
