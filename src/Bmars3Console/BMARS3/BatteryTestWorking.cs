@@ -201,12 +201,12 @@ namespace Bmars3Console.BMARS3 {
             int waitMilSecond = 0;
             var lastRec = testOption.Records.LastOrDefault();
             if (lastRec != default) {
-                // This value is in milliseconds since the last saved record, not ticks. For
+                // The time since the last saved record is in milliseconds. For
                 // example, with LogInterval 60000 and the last record 45000 ms ago, the wait is
                 // 15000 ms, which keeps the original cadence after a restart.
-                long remainTicks = (DateTime.Now.Ticks - lastRec.TimeStamp) / TimeSpan.TicksPerMillisecond;
-                if (remainTicks < testOption.LogInterval)
-                    waitMilSecond = (int)(testOption.LogInterval - remainTicks);
+                long elapsedMilliseconds = (DateTime.Now.Ticks - lastRec.TimeStamp) / TimeSpan.TicksPerMillisecond;
+                if (elapsedMilliseconds < testOption.LogInterval)
+                    waitMilSecond = (int)(testOption.LogInterval - elapsedMilliseconds);
             }
             if (waitMilSecond <= 0) {
                 DoTestOnce(null, null);

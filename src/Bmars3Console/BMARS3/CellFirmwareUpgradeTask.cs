@@ -365,7 +365,6 @@ namespace Bmars3Console.BMARS3
                 {
                     int bankNumber = -1;
                     int fileRegister = WRTU2_MODBUS_FILE_SYSTEM_FILE_REGISTER;
-                    int curSize = 0;
                     int toWrite = transaction_size / 2;
                     byte[] buffer = new byte[WRTU2_FS_SECTOR_SIZE];
 
@@ -453,8 +452,6 @@ namespace Bmars3Console.BMARS3
                             // update stage progress
                             monitor.Progress = (totalTransactions - transactions)*100/totalTransactions;
                             FirmwareUpgradeStep?.Invoke(this, new FirmwareUpgradeStepEventArgs(UpgradeProcessStatus));
-
-                            curSize = curSize + (toWrite*2);
 
                             // written whole file?
                             if (transactions == 0)
