@@ -47,7 +47,7 @@ namespace Bmars3Console.UIForms
             _ctrlVoltageChart.Series.Clear();
             _ctrlVoltageChart.Titles.Clear();
             _ctrlVoltageChart.Titles.Add("Total Battery Voltage");
-            _ctrlVoltageChart.Titles[0].Font = new System.Drawing.Font("Microsoft Sans Serif", 16F, ((System.Drawing.FontStyle)((System.Drawing.FontStyle.Bold))));
+            _ctrlVoltageChart.Titles[0].Font = new Font("Microsoft Sans Serif", 16F, FontStyle.Bold);
             _ctrlVoltageChart.ChartAreas.Add(new ChartArea { Name = "ca1" });
             _ctrlVoltageChart.ChartAreas[0].AxisX.MajorGrid.Enabled = false;
             _ctrlVoltageChart.ChartAreas[0].AxisY.MajorGrid.Enabled = false;

@@ -119,12 +119,12 @@ namespace GalroRa.WinMLib.SoftwareUpdater
                     else //JSON
                     {
                         OnAddMessage("JSON File Parser Used.");
-                        dynamic obj = JObject.Parse(sDownloadString);
-                        _SoftwareInfo.Id = obj.Id;
-                        _SoftwareInfo.Version = obj.Version;
-                        _SoftwareInfo.ReleaseDate = obj.ReleaseDate.ToString();
-                        _SoftwareInfo.SetupFileUrl = obj.SetupFileUrl.ToString();
-                        foreach (dynamic item in obj.ChangesList)
+                        dynamic json = JObject.Parse(sDownloadString);
+                        _SoftwareInfo.Id = json.Id;
+                        _SoftwareInfo.Version = json.Version;
+                        _SoftwareInfo.ReleaseDate = json.ReleaseDate.ToString();
+                        _SoftwareInfo.SetupFileUrl = json.SetupFileUrl.ToString();
+                        foreach (dynamic item in json.ChangesList)
                         {
                             _SoftwareInfo.ChangesList.Add(String.Format("Version:{0}", item.Version));
                             foreach (dynamic subitem in item.Items)
@@ -216,7 +216,6 @@ namespace GalroRa.WinMLib.SoftwareUpdater
                 // Show progress dialog
                 if(progressDlg == null || progressDlg.IsDisposed)
                 {
-                    progressDlg = null;
                     progressDlg = new FormDownloadProgress();
                     progressDlg.FormClosed += ProgressDlg_OnClosed;
                 }
