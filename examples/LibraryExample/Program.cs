@@ -66,7 +66,7 @@ namespace LibraryExample
 
             if (package.IsFailed || package.IsCanceled)
             {
-                Console.WriteLine("Download {0}: {1}", package.IsCanceled ? "canceled" : "failed", package.Excetion?.Message);
+                Console.WriteLine("Download {0}: {1}", package.IsCanceled ? "canceled" : "failed", package.Exception?.Message);
                 return;
             }
             Console.WriteLine("Downloaded " + package.PathToFile);

@@ -141,7 +141,7 @@ namespace GalroRaWinMLib.Tests
                 TaskCompletionSource<UpdatePackageInfo> done = new TaskCompletionSource<UpdatePackageInfo>();
                 updater.BeginDownloading((result, caller) => done.SetResult(result), null);
                 UpdatePackageInfo package = Downloaded(done);
-                Assert.False(package.IsFailed, package.Excetion?.ToString());
+                Assert.False(package.IsFailed, package.Exception?.ToString());
                 Assert.Equal(setup, File.ReadAllBytes(updater.SetupFileLocalPath));
             });
         }

@@ -206,7 +206,7 @@ namespace GalroRa.WinMLib.SoftwareUpdater
                 catch (Exception e)
                 {
                     _UpdatePackageInfo.IsFailed = true;
-                    _UpdatePackageInfo.Excetion = e;
+                    _UpdatePackageInfo.Exception = e;
                     DownloadComplete(this, new System.ComponentModel.AsyncCompletedEventArgs(e, false, null));
                 }
             });
@@ -287,7 +287,7 @@ namespace GalroRa.WinMLib.SoftwareUpdater
             if (e.Error != null)
             {
                 _UpdatePackageInfo.IsFailed = true;
-                _UpdatePackageInfo.Excetion = e.Error;
+                _UpdatePackageInfo.Exception = e.Error;
             }
 
             // store the callback in local variable to prevent nulls
@@ -313,7 +313,7 @@ namespace GalroRa.WinMLib.SoftwareUpdater
 
         public bool IsCanceled { get; set; }
 
-        public Exception Excetion { get; set; }
+        public Exception Exception { get; set; }
 
         public string PathToFile { get; set; }
     }
