@@ -65,62 +65,50 @@ namespace Bmars3Console.BMARS3
 		{
 			if (this.MaxBatteryCurrent == null)
 			{
-				this.MaxBatteryCurrent = new double?(batCurrent);
+				this.MaxBatteryCurrent = batCurrent;
 			}
 			else
 			{
-				double? maxBatteryCurrent = this.MaxBatteryCurrent;
-				double? num = maxBatteryCurrent == null ? null : new double?(Math.Max(maxBatteryCurrent.GetValueOrDefault(), batCurrent));
-				this.MaxBatteryCurrent = num;
+				this.MaxBatteryCurrent = Math.Max(this.MaxBatteryCurrent.Value, batCurrent);
 			}
 			if (this.MinBatteryCurrent == null)
 			{
-				this.MinBatteryCurrent = new double?(batCurrent);
+				this.MinBatteryCurrent = batCurrent;
 			}
 			else
 			{
-				double? minBatteryCurrent = this.MinBatteryCurrent;
-				double? num = minBatteryCurrent == null ? null : new double?(Math.Min(minBatteryCurrent.GetValueOrDefault(), batCurrent));
-				this.MinBatteryCurrent = num;
+				this.MinBatteryCurrent = Math.Min(this.MinBatteryCurrent.Value, batCurrent);
 			}
 			if (this.MaxChargerCurrent == null)
 			{
-				this.MaxChargerCurrent = new double?(chargeCurrent);
+				this.MaxChargerCurrent = chargeCurrent;
 			}
 			else
 			{
-				double? maxChargerCurrent = this.MaxChargerCurrent;
-				double? num = maxChargerCurrent == null ? null : new double?(Math.Max(maxChargerCurrent.GetValueOrDefault(), chargeCurrent));
-				this.MaxChargerCurrent = num;
+				this.MaxChargerCurrent = Math.Max(this.MaxChargerCurrent.Value, chargeCurrent);
 			}
 			if (this.MinChargerCurrent == null)
 			{
-				this.MinChargerCurrent = new double?(chargeCurrent);
+				this.MinChargerCurrent = chargeCurrent;
 			}
 			else
 			{
-				double? minChargerCurrent = this.MinChargerCurrent;
-				double? num = minChargerCurrent == null ? null : new double?(Math.Min(minChargerCurrent.GetValueOrDefault(), chargeCurrent));
-				this.MinChargerCurrent = num;
+				this.MinChargerCurrent = Math.Min(this.MinChargerCurrent.Value, chargeCurrent);
 			}
 			if (this.MaxLoadCurrent == null)
 			{
-				this.MaxLoadCurrent = new double?(loadCurrent);
+				this.MaxLoadCurrent = loadCurrent;
 			}
 			else
 			{
-				double? maxLoadCurrent = this.MaxLoadCurrent;
-				double? num = maxLoadCurrent == null ? null : new double?(Math.Max(maxLoadCurrent.GetValueOrDefault(), loadCurrent));
-				this.MaxLoadCurrent = num;
+				this.MaxLoadCurrent = Math.Max(this.MaxLoadCurrent.Value, loadCurrent);
 			}
 			if (this.MinLoadCurrent == null)
 			{
-				this.MinLoadCurrent = new double?(loadCurrent);
+				this.MinLoadCurrent = loadCurrent;
 				return;
 			}
-			double? minLoadCurrent = this.MinLoadCurrent;
-			double? num2 = minLoadCurrent == null ? null : new double?(Math.Min(minLoadCurrent.GetValueOrDefault(), loadCurrent));
-			this.MinLoadCurrent = num2;
+			this.MinLoadCurrent = Math.Min(this.MinLoadCurrent.Value, loadCurrent);
 		}
 
 		/// <summary>
@@ -167,51 +155,49 @@ namespace Bmars3Console.BMARS3
 			{
 				// The name is LogValuesDir\LogValuesFile-Daily-yyyyMMdd.xlsx. The date is taken at
 				// save time, not from the day the values were collected.
-				string text = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-Daily-{0:yyyyMMdd}.xlsx", DateTime.Now);
+				string filePath = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-Daily-{0:yyyyMMdd}.xlsx", DateTime.Now);
 				// An existing file for the same date is renamed with a time suffix so its data is
 				// kept and a new workbook is written. If the rename fails, the new workbook takes
 				// the time-suffixed name instead.
-				if (File.Exists(text))
+				if (File.Exists(filePath))
 				{
-					string text2 = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-Daily-{0:yyyyMMddTHHmmss}.xlsx", DateTime.Now);
+					string timeSuffixedPath = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-Daily-{0:yyyyMMddTHHmmss}.xlsx", DateTime.Now);
 					try
 					{
-						File.Move(text, text2);
+						File.Move(filePath, timeSuffixedPath);
 					}
 					catch
 					{
-						text = text2;
+						filePath = timeSuffixedPath;
 					}
 				}
-				this.Log.Info("Init Excel file [" + text + "]");
-				using (ExcelPackage excelPackage = new ExcelPackage(new FileInfo(text)))
+				this.Log.Info("Init Excel file [" + filePath + "]");
+				using (ExcelPackage excelPackage = new ExcelPackage(new FileInfo(filePath)))
 				{
-					List<ExcelWorksheet> list = new List<ExcelWorksheet>();
-					int num = 1;
-					int num2 = 1;
+					int row = 1;
+					int column = 1;
 					ExcelWorksheet excelWorksheet = excelPackage.Workbook.Worksheets.Add("BMARS3 Cells Data");
-					list.Add(excelWorksheet);
 					this.Log.Info("Write current header");
-					excelWorksheet.Cells[num, num2++].Value = "Value";
-					excelWorksheet.Cells[num, num2++].Value = "Min";
-					excelWorksheet.Cells[num, num2++].Value = "Max";
+					excelWorksheet.Cells[row, column++].Value = "Value";
+					excelWorksheet.Cells[row, column++].Value = "Min";
+					excelWorksheet.Cells[row, column++].Value = "Max";
 					this.Log.Info("Write current values");
 					// Layout: header in row 1, currents in rows 2-4, row 5 left blank, cell header
 					// in row 6, cells from row 7 onward.
-					num = 2;
-					this.WriteValues(excelWorksheet, num++, "Battery Current", this.MinBatteryCurrent, this.MaxBatteryCurrent);
-					this.WriteValues(excelWorksheet, num++, "Charge Current", this.MinChargerCurrent, this.MaxChargerCurrent);
-					this.WriteValues(excelWorksheet, num++, "Load Current", this.MinLoadCurrent, this.MaxLoadCurrent);
+					row = 2;
+					this.WriteValues(excelWorksheet, row++, "Battery Current", this.MinBatteryCurrent, this.MaxBatteryCurrent);
+					this.WriteValues(excelWorksheet, row++, "Charge Current", this.MinChargerCurrent, this.MaxChargerCurrent);
+					this.WriteValues(excelWorksheet, row++, "Load Current", this.MinLoadCurrent, this.MaxLoadCurrent);
 					this.Log.Info("Write cells header");
-					num++;
-					num2 = 1;
-					excelWorksheet.Cells[num, num2++].Value = "Cell #";
-					excelWorksheet.Cells[num, num2++].Value = "Min Voltage (V)";
-					excelWorksheet.Cells[num, num2++].Value = "Max Voltage (V)";
-					excelWorksheet.Cells[num, num2++].Value = "Min Temperature (F)";
-					excelWorksheet.Cells[num, num2++].Value = "Max Temperature (F)";
+					row++;
+					column = 1;
+					excelWorksheet.Cells[row, column++].Value = "Cell #";
+					excelWorksheet.Cells[row, column++].Value = "Min Voltage (V)";
+					excelWorksheet.Cells[row, column++].Value = "Max Voltage (V)";
+					excelWorksheet.Cells[row, column++].Value = "Min Temperature (F)";
+					excelWorksheet.Cells[row, column++].Value = "Max Temperature (F)";
 					this.Log.Info("Write cells values");
-					num++;
+					row++;
 					// One row is written for every configured cell, read or not. A cell with no
 					// sample gets a "Not Read" row.
 					for (int i = 0; i < Program.Cfg.Options.CellsCount; i++)
@@ -222,17 +208,17 @@ namespace Bmars3Console.BMARS3
 							cellMinMaxValues = this.Cells[i];
 						}
 						this.Log.Info(string.Format("Write cell #{0} values", i));
-						this.WriteCellValues(excelWorksheet, num++, i, cellMinMaxValues);
+						this.WriteCellValues(excelWorksheet, row++, i, cellMinMaxValues);
 					}
 					this.Log.Info("Save file to disk.");
 					excelPackage.Save();
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				this.Log.Error("Write Excel file failed.");
-				this.Log.Error("Exception: " + ex2.Message + ".");
-				this.Log.Error("Stack Ytace: \n" + ex2.StackTrace + ".");
+				this.Log.Error("Exception: " + ex.Message + ".");
+				this.Log.Error("Stack Ytace: \n" + ex.StackTrace + ".");
 			}
 		}
 
