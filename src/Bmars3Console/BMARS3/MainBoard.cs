@@ -58,14 +58,13 @@ namespace Bmars3Console.BMARS3
 						this.Log.Error("Exception: " + ex.Message);
 						// On failure, handlers get an empty list with both flags false. Then the
 						// pass waits up to 10 s (100 × 100 ms), ending early on cancellation.
-						List<int> list = new List<int>();
-						AIReadEventHandler airead = this.AIRead;
-						if (airead != null)
+						AIReadEventHandler handler = this.AIRead;
+						if (handler != null)
 						{
-							airead(this, new AIReadEventArgs(list, false, false));
+							handler(this, new AIReadEventArgs(new List<int>(), false, false));
 						}
-						int num = 0;
-						while (!this.CancellationSource.Token.IsCancellationRequested && num++ < 100)
+						int waitSteps = 0;
+						while (!this.CancellationSource.Token.IsCancellationRequested && waitSteps++ < 100)
 						{
 							Thread.Sleep(100);
 						}
@@ -79,10 +78,10 @@ namespace Bmars3Console.BMARS3
 				this.MB_REG_AI = this.MB_REG_AI1;
 				if (this.MbClient == null || !this.MbClient.Connected)
 				{
-					int num2 = 3;
+					int attemptsLeft = 3;
 					// Up to three attempts, 1 s apart. Only the third failure is reported and ends
 					// the pass.
-					while (num2-- > 0)
+					while (attemptsLeft-- > 0)
 					{
 						try
 						{
@@ -106,20 +105,19 @@ namespace Bmars3Console.BMARS3
 							this.Log.Info("Start communication ...");
 							break;
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							if (num2 == 0)
+							if (attemptsLeft == 0)
 							{
 								this.Log.Error("RTU Client cannot connect to remote device.");
-								this.Log.Error("Exception: " + ex2.Message);
-								List<int> list2 = new List<int>();
-								AIReadEventHandler airead2 = this.AIRead;
-								if (airead2 != null)
+								this.Log.Error("Exception: " + ex.Message);
+								AIReadEventHandler handler = this.AIRead;
+								if (handler != null)
 								{
-									airead2(this, new AIReadEventArgs(list2, false, false));
+									handler(this, new AIReadEventArgs(new List<int>(), false, false));
 								}
-								int num3 = 0;
-								while (!this.CancellationSource.Token.IsCancellationRequested && num3++ < 100)
+								int waitSteps = 0;
+								while (!this.CancellationSource.Token.IsCancellationRequested && waitSteps++ < 100)
 								{
 									Thread.Sleep(100);
 								}
@@ -147,8 +145,8 @@ namespace Bmars3Console.BMARS3
 					// The output is written inverted: 0 in alarm, 1 otherwise, matching SetAlarm
 					// and ResetAlarm. While alarm processing is enabled, this write on every pass
 					// replaces a queued command's value on the next pass.
-					int num4 = (this.IsInAlarmState ? 0 : 1);
-					this.MbClient.WriteRegister(this.MB_REG_DO, num4, false);
+					int outputValue = (this.IsInAlarmState ? 0 : 1);
+					this.MbClient.WriteRegister(this.MB_REG_DO, outputValue, false);
 					AlarmStateSetEventHandler alarmStateSet = this.AlarmStateSet;
 					if (alarmStateSet != null)
 					{
@@ -161,10 +159,10 @@ namespace Bmars3Console.BMARS3
 					}
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
 				this.Log.Error("Cannot wrie ALARM state to remote device.");
-				this.Log.Error("Exception: " + ex3.Message);
+				this.Log.Error("Exception: " + ex.Message);
 				this.Log.Error("Request: " + BitConverter.ToString(this.MbClient.LastRequest ?? new byte[0]));
 				this.Log.Error("Reply: " + BitConverter.ToString(this.MbClient.LastReply ?? new byte[0]));
 			}
@@ -186,26 +184,26 @@ namespace Bmars3Console.BMARS3
 					}
 				}
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
 				this.Log.Error("Cannot process command.");
-				this.Log.Error("Exception: " + ex4.Message);
+				this.Log.Error("Exception: " + ex.Message);
 				this.Log.Error("Request: " + BitConverter.ToString(this.MbClient.LastRequest ?? new byte[0]));
 				this.Log.Error("Reply: " + BitConverter.ToString(this.MbClient.LastReply ?? new byte[0]));
 			}
 			// Stays empty when the read fails, so handlers get an empty list with
 			// connectionSuccessful false.
-			List<int> list3 = new List<int>();
+			List<int> values = new List<int>();
 			try
 			{
-				list3 = this.MbClient.ReadBatchRegisters(this.MB_REG_AI, 2, false);
+				values = this.MbClient.ReadBatchRegisters(this.MB_REG_AI, 2, false);
 				connectionSuccessful = true;
 			}
-			catch (Exception ex5)
+			catch (Exception ex)
 			{
 				connectionSuccessful = false;
 				this.Log.Error("Cannot read sensor values from remote device.");
-				this.Log.Error("Exception: " + ex5.Message);
+				this.Log.Error("Exception: " + ex.Message);
 				this.Log.Error("Request: " + BitConverter.ToString(this.MbClient.LastRequest ?? new byte[0]));
 				this.Log.Error("Reply: " + BitConverter.ToString(this.MbClient.LastReply ?? new byte[0]));
 				// Dropping the connection and the port makes the next pass reconnect from scratch.
@@ -224,10 +222,10 @@ namespace Bmars3Console.BMARS3
 			// apart.
 			if (!this.CancellationSource.Token.IsCancellationRequested)
 			{
-				AIReadEventHandler airead3 = this.AIRead;
-				if (airead3 != null)
+				AIReadEventHandler handler = this.AIRead;
+				if (handler != null)
 				{
-					airead3(this, new AIReadEventArgs(list3, true, connectionSuccessful));
+					handler(this, new AIReadEventArgs(values, true, connectionSuccessful));
 				}
 				Thread.Sleep(20);
 			}
