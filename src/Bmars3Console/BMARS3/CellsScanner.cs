@@ -138,8 +138,7 @@ namespace Bmars3Console.BMARS3
             {
                 for (int i = CellsStatus.Count + 1; i <= cellsCount; i++)
                 {
-                    CellStatus st = new CellStatus(i, CellStatus.CommStatus.NotRead);
-                    CellsStatus.Add(st);
+                    CellsStatus.Add(new CellStatus(i, CellStatus.CommStatus.NotRead));
                 }
             }
 
@@ -260,10 +259,10 @@ namespace Bmars3Console.BMARS3
 
                         // A cell that has never answered, or last answered 15 minutes or more ago,
                         // is reported Failed.
-                        bool timeToSetFailedStatus = CellsStatus[cellNumber].LastSuccessRequest == DateTime.MinValue;
+                        bool neverAnswered = CellsStatus[cellNumber].LastSuccessRequest == DateTime.MinValue;
                         bool lastSuccessRequestIsOld = diff.TotalSeconds >= 60 * 15;
 
-                        if (timeToSetFailedStatus || lastSuccessRequestIsOld)
+                        if (neverAnswered || lastSuccessRequestIsOld)
                         {
                             Log.Debug(String.Format("Cell: #{0} Failed. Invoke with FAILED status ...", cellNumber));
                             CellsStatus[cellNumber].Status = CellStatus.CommStatus.Failed;
@@ -311,18 +310,18 @@ namespace Bmars3Console.BMARS3
             int rtu = cellNumber;
 
             if (rem == 0) //No.5
-                rtu = (int)(cellNumber - 4);
+                rtu = cellNumber - 4;
 
             if (rem == 1) //No.1
-                rtu = (int)(cellNumber + 4);
+                rtu = cellNumber + 4;
 
             if (rem == 2) //No.2
-                rtu = (int)(cellNumber + 2);
+                rtu = cellNumber + 2;
 
             //No.3 is equal to cell number
 
             if (rem == 4) //No.4
-                rtu = (int)(cellNumber - 2);
+                rtu = cellNumber - 2;
 
             return (byte)rtu;
         }
@@ -350,17 +349,17 @@ namespace Bmars3Console.BMARS3
             try
             {
                 // The name ends in -yyyyMMdd-HH.xlsx, so a new file starts each hour.
-                string LogValuesFile = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-{0:yyyyMMdd-HH}.xlsx", DateTime.Now);
+                string logValuesPath = Program.Cfg.Options.LogValuesDir + "\\" + Program.Cfg.Options.LogValuesFile + string.Format("-{0:yyyyMMdd-HH}.xlsx", DateTime.Now);
 
                 // The disk quota is enforced only when a new hourly file is about to be created.
-                if (File.Exists(LogValuesFile) == false)
+                if (File.Exists(logValuesPath) == false)
                 {
                     
                     //Remove oldest files
                     long totalSize = 0;
 
                     DirectoryInfo info = new DirectoryInfo(Program.Cfg.Options.LogValuesDir);
-                    var files = info.GetFiles().OrderByDescending(o => o.CreationTime).Select(o => o);
+                    var files = info.GetFiles().OrderByDescending(o => o.CreationTime);
                     foreach (var f in files)
                         totalSize += f.Length;
 
@@ -381,10 +380,8 @@ namespace Bmars3Console.BMARS3
                     }
                 }
 
-                using (ExcelPackage excelPackage = new ExcelPackage(new FileInfo(LogValuesFile)))
+                using (ExcelPackage excelPackage = new ExcelPackage(new FileInfo(logValuesPath)))
                 {
-                    List<ExcelWorksheet> xlSheets = new List<ExcelWorksheet>();
-
                     int rowIndex = 1;
                     int columnIndex = 1;
 
@@ -415,7 +412,6 @@ namespace Bmars3Console.BMARS3
                     else
                     {
                         xlSheet = excelPackage.Workbook.Worksheets.Add("BMARS3 Cells Data");
-                        xlSheets.Add(xlSheet);
                     }
 
                     int cellCount = CellsStatus.Count;
@@ -570,8 +566,8 @@ namespace Bmars3Console.BMARS3
                     {
                         Log.Debug(String.Format("Cell: #{0} just reboot. Try to read few more times", cellNumber));
 
-                        int failedCount = 0;
-                        while (failedCount++ < 5)
+                        int rereadCount = 0;
+                        while (rereadCount++ < 5)
                         {
                             values = ReadRegistersFromMonitor(cellNumber, reg, count, 1000);
                             if (values[1] != 0)
@@ -595,8 +591,7 @@ namespace Bmars3Console.BMARS3
                     // success.
                     if (CellsStatus[cellNumber].RequestTime.Count > 100000)
                     {
-                        double tmp;
-                        CellsStatus[cellNumber].RequestTime.TryDequeue(out tmp);
+                        CellsStatus[cellNumber].RequestTime.TryDequeue(out _);
                     }
 
                     CellsStatus[cellNumber].RequestMinTime = Math.Min(CellsStatus[cellNumber].RequestMinTime, diff.TotalMilliseconds);
