@@ -1,6 +1,4 @@
 using System;
-using System.CodeDom;
-using NLog;
 
 namespace Bmars3Console.BMARS3
 {
