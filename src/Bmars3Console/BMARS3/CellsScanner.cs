@@ -33,7 +33,7 @@ namespace Bmars3Console.BMARS3
         /// Serializes every request on the shared RtuClient. Each request first sets the client's
         /// Rtu address and ReadTimeout, so two threads interleaving would talk to the wrong cell.
         /// </summary>
-        private object LockForModbusCLient = new object();
+        private object LockForModbusClient = new object();
 
         public CellsScanner() : base(LOGGER_NAME)
         {
@@ -114,7 +114,7 @@ namespace Bmars3Console.BMARS3
             // A new client is bound to the current port on every pass. The address 0x01 is only
             // initial, since each request sets Rtu itself. It is replaced under the request lock,
             // so a request from another thread never runs on a disposed client.
-            lock (LockForModbusCLient)
+            lock (LockForModbusClient)
             {
                 if (RtuClient != null)
                 {
@@ -670,7 +670,7 @@ namespace Bmars3Console.BMARS3
 
                     // The first and fifth cell of each group of five get 170 added to the raw
                     // voltage. In the millivolt units used by VoltageAsVolt this is 0.17 V.
-                    if (Program.Cfg.Options.MonitorType == Configuration.MonitorHardware.FiveCells && IsVoltageAdjustRequered(cellNumber))
+                    if (Program.Cfg.Options.MonitorType == Configuration.MonitorHardware.FiveCells && IsVoltageAdjustRequired(cellNumber))
                     {                     
                         CellsStatus[cellNumber].Voltage += 170;
                     }
@@ -704,7 +704,7 @@ namespace Bmars3Console.BMARS3
         /// True for 0-based positions 0, 4, 5, 9, 10, 14, ..., which are the first and fifth of
         /// each group.
         /// </summary>
-        private bool IsVoltageAdjustRequered(int cellNumber)
+        private bool IsVoltageAdjustRequired(int cellNumber)
         {
             if (cellNumber < 0 || cellNumber > byte.MaxValue)
                 throw new ArgumentOutOfRangeException();
@@ -839,7 +839,7 @@ namespace Bmars3Console.BMARS3
         public List<int> ReadRegistersFromMonitor(int cellNumber, int startRegister, int count, int readTimeout = 500, int retry = 0)
         {
             List<int> values = null;
-            lock (LockForModbusCLient)
+            lock (LockForModbusClient)
             {
                 RtuClient.Rtu = MapCellNumberToRtu(cellNumber);
                 RtuClient.ReadTimeout = readTimeout;
@@ -875,7 +875,7 @@ namespace Bmars3Console.BMARS3
         public List<int> ReadRegistersFromMonitor(byte rtu, int startRegister, int count, int readTimeout = 500, int retry = 0)
         {
             List<int> values = null;
-            lock (LockForModbusCLient)
+            lock (LockForModbusClient)
             {
                 RtuClient.Rtu = rtu;
                 RtuClient.ReadTimeout = readTimeout;
@@ -913,7 +913,7 @@ namespace Bmars3Console.BMARS3
         public void WriteRegistersToMonitor(int cellNumber, int startRegister, List<int> values, int readTimeout = 500, int retry = 0)
         {
            
-            lock (LockForModbusCLient)
+            lock (LockForModbusClient)
             {
                 RtuClient.Rtu = MapCellNumberToRtu(cellNumber);
                 RtuClient.ReadTimeout = readTimeout;
@@ -946,7 +946,7 @@ namespace Bmars3Console.BMARS3
         public void WriteRegistersToMonitor(byte rtu, int startRegister, List<int> values, int readTimeout = 500, int retry = 0)
         {
            
-            lock (LockForModbusCLient)
+            lock (LockForModbusClient)
             {
                 RtuClient.Rtu = rtu;
                 RtuClient.ReadTimeout = readTimeout;
