@@ -507,15 +507,11 @@ namespace Bmars3Console
             this.HideConnectionIssueWarning();
           }
 
-          int tempValue;
-
           // Battery
-          tempValue = e.Values[0];
-          AvgFilter[SAF_SENSOR_1].Add(tempValue);
+          AvgFilter[SAF_SENSOR_1].Add(e.Values[0]);
 
           // Primary
-          tempValue = e.Values[1];
-          AvgFilter[SAF_SENSOR_2].Add(tempValue);
+          AvgFilter[SAF_SENSOR_2].Add(e.Values[1]);
 
           // Continues as soon as either filter has finished its window. Both averages are then
           // taken and reset together, so the two sensors always report from the same window.
@@ -539,18 +535,18 @@ namespace Bmars3Console
 
           var nfi = System.Globalization.CultureInfo.InvariantCulture.NumberFormat;
           
-          double milivoltage1 = 0;
-          double milivoltage2 = 0;
-          double amp1;
-          double amp2;
+          double milliamps1 = 0;
+          double milliamps2 = 0;
+          double batteryCurrent;
+          double chargerCurrent;
 
          if (Program.Cfg.Options.HostComputer == Configuration.HostHardware.EmbededLinux)
          {
-            milivoltage1 = this.AI1FilterValue * MainBoard.ADC_RAW_TO_MILLIAMPERS_COEFFICIENT;
-            milivoltage2 = this.AI2FilterValue * MainBoard.ADC_RAW_TO_MILLIAMPERS_COEFFICIENT;
+            milliamps1 = this.AI1FilterValue * MainBoard.ADC_RAW_TO_MILLIAMPERS_COEFFICIENT;
+            milliamps2 = this.AI2FilterValue * MainBoard.ADC_RAW_TO_MILLIAMPERS_COEFFICIENT;
 
-            amp1 = this.AI1FilterValue * MainBoard.ADC_RAW_TO_AMPERS_COEFFICIENT - 300.0;
-            amp2 = this.AI2FilterValue * MainBoard.ADC_RAW_TO_AMPERS_COEFFICIENT - 300.0;
+            batteryCurrent = this.AI1FilterValue * MainBoard.ADC_RAW_TO_AMPERS_COEFFICIENT - 300.0;
+            chargerCurrent = this.AI2FilterValue * MainBoard.ADC_RAW_TO_AMPERS_COEFFICIENT - 300.0;
          }
          else
          {
@@ -559,18 +555,15 @@ namespace Bmars3Console
               // Counts times 3/4096 give volts; 1.44 V is taken as zero current and the divisor is
               // volts per ampere. Example: 2048 counts is 1.5 V, which gives (1.5 - 1.44) / 0.0192
               // = 3.125 A here, or 12.5 A with the 0.0048 divisor below.
-              amp1 = (AI1FilterValue * 3 / 4096 - 1.44) / 0.0192;
-              amp2 = (AI2FilterValue * 3 / 4096 - 1.44) / 0.0192;
+              batteryCurrent = (AI1FilterValue * 3 / 4096 - 1.44) / 0.0192;
+              chargerCurrent = (AI2FilterValue * 3 / 4096 - 1.44) / 0.0192;
             }
             else
             {
-              amp1 = (AI1FilterValue * 3 / 4096 - 1.44) / 0.0048;
-              amp2 = (AI2FilterValue * 3 / 4096 - 1.44) / 0.0048;
+              batteryCurrent = (AI1FilterValue * 3 / 4096 - 1.44) / 0.0048;
+              chargerCurrent = (AI2FilterValue * 3 / 4096 - 1.44) / 0.0048;
             }
          }
-
-         double batteryCurrent = amp1;
-         double chargerCurrent = amp2;
 
           // battery current
           if (Program.Cfg.Options.ReversePolariryAI1)
@@ -593,11 +586,11 @@ namespace Bmars3Console
          {
             // Below 1.0 counts as disconnected, and from 1.0 up to 3.0 as a fault. Both values
             // come from the same offset-applied raw average.
-            isSensor1Disconnected = milivoltage1 < 1.0;
-            isSensor1Fault        = milivoltage1 >= 1.0 && milivoltage1 < 3.0;
+            isSensor1Disconnected = milliamps1 < 1.0;
+            isSensor1Fault        = milliamps1 >= 1.0 && milliamps1 < 3.0;
 
-            isSensor2Disconnected = milivoltage2 < 1.0;
-            isSensor2Fault        = milivoltage2 >= 1.0 && milivoltage2 < 3.0;
+            isSensor2Disconnected = milliamps2 < 1.0;
+            isSensor2Fault        = milliamps2 >= 1.0 && milliamps2 < 3.0;
          }
          else
          {
@@ -690,14 +683,14 @@ namespace Bmars3Console
           }
 
           // The RAW lines show the averages with the zero offset applied.
-          var toolTip = "AN1 RAW    : " + this.AI1FilterValue.ToString("0.00", nfi) +
+          var toolTipText = "AN1 RAW    : " + this.AI1FilterValue.ToString("0.00", nfi) +
                               "\nAN1 Current: " + batteryCurrent.ToString("0.00", nfi) + " A" +
                               "\nAN2 RAW    : " + this.AI2FilterValue.ToString("0.00", nfi) +
                               "\nAN2 Current: " + chargerCurrent.ToString("0.00", nfi) + " A\n";
 
-          ctrlTooltip.SetToolTip(lblBatteryCurrent, toolTip);
-          ctrlTooltip.SetToolTip(lblChargerCurrent, toolTip);
-          ctrlTooltip.SetToolTip(lblLoadCurrent, toolTip);
+          ctrlTooltip.SetToolTip(lblBatteryCurrent, toolTipText);
+          ctrlTooltip.SetToolTip(lblChargerCurrent, toolTipText);
+          ctrlTooltip.SetToolTip(lblLoadCurrent, toolTipText);
 
           this.LogValuesToFile(batteryCurrent, chargerCurrent, loadCurrent);
 
@@ -1226,7 +1219,7 @@ namespace Bmars3Console
             {
                if (StatusLabel[i, j].Tag is CellScanResultEventArgs args)
                {
-                  if (args != null && args.IsFailed == true)
+                  if (args.IsFailed)
                   {
                      if (BlinkLabelOff)
                      {
