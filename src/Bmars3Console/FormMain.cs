@@ -32,8 +32,8 @@ namespace Bmars3Console
       private readonly int STATUS_HIGH_TEMPERATURE_WARNING = 3;
       private readonly int STATUS_HIGH_TEMPERATURE_ALARM   = 4;
 
-      private readonly int STATUS_HIGH_TEMPERATURE_FIRST = 0;
-      private readonly int STATUS_HIGH_TEMPERATURE_LAST  = 4;
+      private readonly int STATUS_TEMPERATURE_FIRST = 0;
+      private readonly int STATUS_TEMPERATURE_LAST  = 4;
 
       /// <summary>
       /// Voltage codes form the hundreds of a status key.
@@ -43,8 +43,8 @@ namespace Bmars3Console
       private readonly int STATUS_HIGH_VOLTAGE_WARNING = 300;
       private readonly int STATUS_HIGH_VOLTAGE_ALARM   = 400;
 
-      private readonly int STATUS_HIGH_VOLTAGE_FIRST = 0;
-      private readonly int STATUS_HIGH_VOLTAGE_LAST  = 400;
+      private readonly int STATUS_VOLTAGE_FIRST = 0;
+      private readonly int STATUS_VOLTAGE_LAST  = 400;
 
       private readonly int SAF_SENSOR_1 = 0;
       private readonly int SAF_SENSOR_2 = 1;
@@ -249,9 +249,9 @@ namespace Bmars3Console
       {
          StatusIcons = new Dictionary<int, Image>();
 
-         for (int i = STATUS_HIGH_TEMPERATURE_FIRST; i <= STATUS_HIGH_TEMPERATURE_LAST; i++)
+         for (int i = STATUS_TEMPERATURE_FIRST; i <= STATUS_TEMPERATURE_LAST; i++)
          {
-            for (int j = STATUS_HIGH_VOLTAGE_FIRST; j <= STATUS_HIGH_VOLTAGE_LAST; j += 100)
+            for (int j = STATUS_VOLTAGE_FIRST; j <= STATUS_VOLTAGE_LAST; j += 100)
             {
                // Builds all 25 keys from 0 to 404, one per temperature and voltage code pair.
                int key = j + i;
@@ -893,19 +893,19 @@ namespace Bmars3Console
 
             if (!File.Exists(dbFile))
             {
-               if (!SQLiteHelpers.CreateVoltageDb(dbFile, out string exception))
+               if (!SQLiteHelpers.CreateVoltageDb(dbFile, out string createError))
                {
                   Log.Error($"Create database [{dbFile}] failed.");
-                  Log.Error($"Exception: {exception}.");
+                  Log.Error($"Exception: {createError}.");
                   // If the database cannot be created, this scan's voltages are not recorded.
                   return;
                }
             }
 
-            if (!SQLiteHelpers.AppendVoltageRecord(dbFile, e.Voltage, out string appendException))
+            if (!SQLiteHelpers.AppendVoltageRecord(dbFile, e.Voltage, out string appendError))
             {
                Log.Error($"Record Voltage to [{dbFile}] failed.");
-               Log.Error($"Exception: {appendException}.");
+               Log.Error($"Exception: {appendError}.");
             }
          }
       }
@@ -958,12 +958,12 @@ namespace Bmars3Console
          // The bottom buttons sit in four equal slots between 64 px side margins, each a third of
          // its slot's spare width from the slot's left edge. Example: a 1024 px width gives 224 px
          // slots, so Settings sits at 64 + (224 - 123) / 3 = 97.
-         int pad       = (ClientSize.Width - PADDING_X * 2) / 4;
+         int slotWidth = (ClientSize.Width - PADDING_X * 2) / 4;
 
-         picSettings.Location    = new Point(PADDING_X + (int)((pad - picSettings.Width) / 3.0), picSettings.Location.Y);
-         picChart.Location       = new Point(PADDING_X + pad + (int)((pad - picChart.Width) / 3.0), picChart.Location.Y);
-         picUsbDrive.Location    = new Point(PADDING_X + pad * 2 + (int)((pad - picUsbDrive.Width) / 3.0), picUsbDrive.Location.Y);
-         picTest.Location        = new Point(PADDING_X + pad * 3 + (int)((pad - picTest.Width) / 3.0), picTest.Location.Y);
+         picSettings.Location    = new Point(PADDING_X + (int)((slotWidth - picSettings.Width) / 3.0), picSettings.Location.Y);
+         picChart.Location       = new Point(PADDING_X + slotWidth + (int)((slotWidth - picChart.Width) / 3.0), picChart.Location.Y);
+         picUsbDrive.Location    = new Point(PADDING_X + slotWidth * 2 + (int)((slotWidth - picUsbDrive.Width) / 3.0), picUsbDrive.Location.Y);
+         picTest.Location        = new Point(PADDING_X + slotWidth * 3 + (int)((slotWidth - picTest.Width) / 3.0), picTest.Location.Y);
          picAmpereMeter.Location = new Point(panelWidth / 2 - picAmpereMeter.Size.Width / 2, picAmpereMeter.Location.Y);
 
          int panelBaseY = lblMessageInfo.Location.Y + lblMessageInfo.Size.Height;
