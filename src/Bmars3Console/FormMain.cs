@@ -542,11 +542,11 @@ namespace Bmars3Console
 
          if (Program.Cfg.Options.HostComputer == Configuration.HostHardware.EmbededLinux)
          {
-            milliamps1 = this.AI1FilterValue * MainBoard.ADC_RAW_TO_MILLIAMPERS_COEFFICIENT;
-            milliamps2 = this.AI2FilterValue * MainBoard.ADC_RAW_TO_MILLIAMPERS_COEFFICIENT;
+            milliamps1 = this.AI1FilterValue * MainBoard.ADC_RAW_TO_MILLIAMPERES_COEFFICIENT;
+            milliamps2 = this.AI2FilterValue * MainBoard.ADC_RAW_TO_MILLIAMPERES_COEFFICIENT;
 
-            batteryCurrent = this.AI1FilterValue * MainBoard.ADC_RAW_TO_AMPERS_COEFFICIENT - 300.0;
-            chargerCurrent = this.AI2FilterValue * MainBoard.ADC_RAW_TO_AMPERS_COEFFICIENT - 300.0;
+            batteryCurrent = this.AI1FilterValue * MainBoard.ADC_RAW_TO_AMPERES_COEFFICIENT - 300.0;
+            chargerCurrent = this.AI2FilterValue * MainBoard.ADC_RAW_TO_AMPERES_COEFFICIENT - 300.0;
          }
          else
          {
@@ -1436,12 +1436,12 @@ namespace Bmars3Console
          string serialLog = Program.Cfg.Options.SerialPortName ?? "";
 
          DisableCellStatusUpdate = true;
-         Program.MainBoardDevice.DisableAlarmProccessing();
+         Program.MainBoardDevice.DisableAlarmProcessing();
 
          FormSetting mainFormSetting = new FormSetting();
          DialogResult dlgResult      = mainFormSetting.ShowDialog();
 
-         Program.MainBoardDevice.EnableAlarmProccessing();
+         Program.MainBoardDevice.EnableAlarmProcessing();
 
          // Abort closes the console without the exit prompt and sets DoNotRecovery.
          if (dlgResult == DialogResult.Abort)

@@ -140,7 +140,7 @@ namespace Bmars3Console.BMARS3
 			bool connectionSuccessful = true;
 			try
 			{
-				if (this.IsProccessingAlarm)
+				if (this.IsProcessingAlarm)
 				{
 					// The output is written inverted: 0 in alarm, 1 otherwise, matching SetAlarm
 					// and ResetAlarm. While alarm processing is enabled, this write on every pass
@@ -253,14 +253,14 @@ namespace Bmars3Console.BMARS3
 			this.CommandQueue.Enqueue(MainBoard.Commands.ResetAlarm);
 		}
 
-		internal void EnableAlarmProccessing()
+		internal void EnableAlarmProcessing()
 		{
-			this.IsProccessingAlarm = true;
+			this.IsProcessingAlarm = true;
 		}
 
-		internal void DisableAlarmProccessing()
+		internal void DisableAlarmProcessing()
 		{
-			this.IsProccessingAlarm = false;
+			this.IsProcessingAlarm = false;
 		}
 
 		public byte DeviceRtu = 1;
@@ -292,15 +292,15 @@ namespace Bmars3Console.BMARS3
 		/// </summary>
 		private ConcurrentQueue<MainBoard.Commands> CommandQueue = new ConcurrentQueue<MainBoard.Commands>();
 
-		private bool IsProccessingAlarm = true;
+		private bool IsProcessingAlarm = true;
 
 		public static readonly int ADC_ZERO_LEVEL_CG_AI = 1980;
 
 		public static readonly int ADC_ZERO_LEVEL_MM_AI = 1966;
 
-		public static readonly double ADC_RAW_TO_AMPERS_COEFFICIENT = 0.1515151515;
+		public static readonly double ADC_RAW_TO_AMPERES_COEFFICIENT = 0.1515151515;
 
-		public static readonly double ADC_RAW_TO_MILLIAMPERS_COEFFICIENT = 0.006060606;
+		public static readonly double ADC_RAW_TO_MILLIAMPERES_COEFFICIENT = 0.006060606;
 
 		private static readonly string LOGGER_NAME = "MNBRD";
 
